@@ -7,7 +7,7 @@ using Avalonia.Media;
 
 namespace Tanuki.Controls;
 
-public class LayeredIcon : UserControl
+public partial class LayeredIcon : UserControl
 {
     public static readonly StyledProperty<Control?> BackgroundContentProperty = AvaloniaProperty.Register<LayeredIcon, Control?>(nameof(BackgroundContent));
     public static readonly StyledProperty<double> MarkScaleProperty = AvaloniaProperty.Register<LayeredIcon, double>(nameof(MarkScale), defaultValue: 0.6);

@@ -8,7 +8,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using PDFtoImage;
 using SkiaSharp;
-using Tanuki.Watchers;
 
 namespace Tanuki.Services;
 

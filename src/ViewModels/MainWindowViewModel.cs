@@ -64,7 +64,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private readonly DownloadService _downloadService;
     private readonly DownloadQueueService _downloadQueue;
     private readonly AppSettingsService _appSettings;
-    private readonly Timer _clockTimer;
+    private readonly System.Timers.Timer _clockTimer;
 
     public MainWindowViewModel(
         HomeViewModel home,
@@ -149,7 +149,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         // The interval is 30 s and only minutes are shown, so the clock can trail a minute change
         // by up to 30 s.
-        _clockTimer = new Timer(30000);
+        _clockTimer = new System.Timers.Timer(30000);
         _clockTimer.Elapsed += (_, _) => SystemClock = DateTime.Now.ToString("HH:mm");
         _clockTimer.Start();
 

@@ -43,7 +43,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
     [ObservableProperty] private string _plusMessage = "";
 
     public IReadOnlyList<LanguageOption> Languages { get; } =
-        Localizer.Languages.Select(l => new LanguageOption(l.Code, l.Name)).ToList();
+        Localizer.Languages.Select(l => new LanguageOption(l.Code, l.DisplayName)).ToList();
 
     public ObservableCollection<ThemeColorItem> ThemeColors { get; } = new();
 

@@ -102,7 +102,7 @@ public partial class ExtensionCatalogView : UserControl
 
         // Hit-test for drop targets: category borders for group-move,
         // extension rows for within-group reorder.
-        var hit = InputHitTest(pos) as Visual;
+        var hit = this.InputHitTest(pos) as Visual;
 
         // ── Category target ──
         var dropBorder = FindDropBorder(hit);
@@ -281,7 +281,7 @@ public partial class ExtensionCatalogView : UserControl
             var pos = e.GetPosition(this);
             e.Pointer.Capture(null);
 
-            var hit = InputHitTest(pos) as Visual;
+            var hit = this.InputHitTest(pos) as Visual;
 
             // First: extension-row drop (reorder within category)
             var targetExt = _highlightedItem?.Tag as ExtensionItemViewModel;
