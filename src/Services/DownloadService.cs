@@ -65,3 +65,38 @@ public sealed class MangaInfoCache
     public string Title { get; set; } = "";
     public string? CoverUrl { get; set; }
 }
+
+/// <summary>
+/// The library on disk under AppPaths.DataRoot/downloads: one folder per source and series, one per
+/// chapter. (Skeleton: issue 3 writes the bodies.)
+/// </summary>
+public sealed class DownloadService
+{
+    private readonly HttpClient _http;
+
+    public DownloadService(HttpClient http) => _http = http;
+
+    public string DownloadsRoot => Path.Combine(AppPaths.DataRoot, "downloads");
+
+    public Task<List<ChapterDownloadResult>> DownloadChaptersAsync(string sourceId, string mangaId,
+        IReadOnlyList<Tanuki.Models.Chapter> chapters, Func<string, CancellationToken, Task<Tanuki.Models.ChapterDetails>> getDetails,
+        string? title = null, string? coverUrl = null, string? referer = null,
+        IProgress<DownloadBatchProgress>? progress = null, CancellationToken ct = default) => throw new NotImplementedException();
+
+    public List<LibraryEntry> GetLibraryEntries() => throw new NotImplementedException();
+    public List<string> GetDownloadedChapters(string sourceId, string mangaId) => throw new NotImplementedException();
+    public bool IsChapterDownloaded(string sourceId, string mangaId, string chapterId) => throw new NotImplementedException();
+    public List<string> GetLocalPages(string sourceId, string mangaId, string chapterId) => throw new NotImplementedException();
+    public string? GetLocalEpub(string sourceId, string mangaId, string chapterId) => throw new NotImplementedException();
+    public bool HasChapterMeta(string sourceId, string mangaId, string chapterId) => throw new NotImplementedException();
+    public ChapterMeta? GetChapterMeta(string sourceId, string mangaId, string chapterId) => throw new NotImplementedException();
+    public void SaveChapterMeta(string sourceId, string mangaId, string chapterId, double chapterNumber, double? volumeNumber, int pageCount) => throw new NotImplementedException();
+    public MangaInfoCache? GetCachedMangaInfo(string sourceId, string mangaId) => throw new NotImplementedException();
+    public void SaveMangaInfoCache(string sourceId, string mangaId, string title, string? coverUrl) => throw new NotImplementedException();
+    public string GetCoverCachePath(string sourceId, string mangaId) => throw new NotImplementedException();
+    public void RemoveManga(string sourceId, string mangaId) => throw new NotImplementedException();
+    public Task<(string MangaId, int Added)> ImportFilesAsync(IReadOnlyList<string> paths, IProgress<double> progress) => throw new NotImplementedException();
+    public Task<(string MangaId, int Added)> ImportMangaFromFolderAsync(string folder, IProgress<double> progress) => throw new NotImplementedException();
+    public Task<int> AppendChaptersFromFolderAsync(string sourceId, string mangaId, string folder, IProgress<double> progress) => throw new NotImplementedException();
+    public Task<CleanupResult> CleanupDuplicateChaptersAsync() => throw new NotImplementedException();
+}

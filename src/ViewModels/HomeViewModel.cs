@@ -117,7 +117,7 @@ namespace Tanuki.ViewModels
                 }
             };
             // A finished job changes what is on disk, so the whole library is re-read.
-            _queue.JobFinished += _ => { _ = LoadLibraryAsync(); };
+            _queue.JobFinished += job => _ = LoadLibraryAsync();
             UpdateModeFlags();
             LoadFolders();
             _ = LoadLibraryAsync();
