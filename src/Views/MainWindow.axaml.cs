@@ -3,9 +3,11 @@ using System.IO;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Markup.Xaml;
+using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Tanuki.Platform;
+using Tanuki.Services;
 using Tanuki.ViewModels;
 
 namespace Tanuki.Views;
@@ -28,6 +30,10 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         KeyDown += OnKeyDown;
+        // Arabic lays the window out right to left.
+        FlowDirection = Localizer.Instance.IsRightToLeft ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
+        Localizer.Instance.LanguageChanged += () =>
+            FlowDirection = Localizer.Instance.IsRightToLeft ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
 
         // Close an open reader before the window goes away.
         Closing += (_, _) =>
