@@ -23,12 +23,15 @@ public partial class App : Application
     public override void OnFrameworkInitializationCompleted()
     {
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
-        {
-            var services = BuildServices();
-            Localizer.Instance.SetLanguage(services.GetRequiredService<AppSettingsService>().GetLanguage());
-            desktop.MainWindow = new MainWindow { DataContext = services.GetRequiredService<MainWindowViewModel>() };
-        }
+            desktop.MainWindow = CreateMainWindow(BuildServices());
         base.OnFrameworkInitializationCompleted();
+    }
+
+    /// <summary>The saved language first, then the main window over MainWindowViewModel.</summary>
+    public static MainWindow CreateMainWindow(IServiceProvider services)
+    {
+        Localizer.Instance.SetLanguage(services.GetRequiredService<AppSettingsService>().GetLanguage());
+        return new MainWindow { DataContext = services.GetRequiredService<MainWindowViewModel>() };
     }
 
     /// <summary>The composition root: one HttpClient for the whole app, every service and view model once.</summary>

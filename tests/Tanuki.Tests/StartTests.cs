@@ -1,0 +1,72 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.VisualTree;
+using Microsoft.Extensions.DependencyInjection;
+using Tanuki.Services;
+using Tanuki.ViewModels;
+using Tanuki.Views;
+using Xunit;
+
+[assembly: AvaloniaTestApplication(typeof(Tanuki.Tests.StartTests))]
+
+namespace Tanuki.Tests;
+
+public class StartTests
+{
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    private static (MainWindow, MainWindowViewModel) Open()
+    {
+        var window = App.CreateMainWindow(App.BuildServices());
+        window.Show();
+        return (window, (MainWindowViewModel)window.DataContext!);
+    }
+
+    private static Control Visible(Window w) =>
+        w.GetVisualDescendants().OfType<UserControl>().Single(c => c.IsEffectivelyVisible && c is not ReaderView);
+
+    [AvaloniaFact]
+    public void Main_window_opens_with_the_library_and_switches_tabs()
+    {
+        var (window, vm) = Open();
+        Assert.IsType<HomeView>(Visible(window));
+        Assert.Equal(DateTime.Now.ToString("HH:mm"), vm.SystemClock);
+        Assert.False(vm.Reader.IsOpen);
+
+        vm.NavigateExtensionsCommand.Execute(null);
+        Assert.IsType<ExtensionCatalogView>(Visible(window));
+
+        window.KeyPressQwerty(PhysicalKey.Digit2, RawInputModifiers.Control);
+        Assert.IsType<BrowseView>(Visible(window));
+        window.KeyPressQwerty(PhysicalKey.Digit3, RawInputModifiers.Control);
+        Assert.IsType<DownloadsView>(Visible(window));
+        window.KeyPressQwerty(PhysicalKey.Digit4, RawInputModifiers.Control);
+        Assert.IsType<HistoryView>(Visible(window));
+        window.KeyPressQwerty(PhysicalKey.Digit5, RawInputModifiers.Control);
+        Assert.IsType<SettingsView>(Visible(window));
+        window.KeyPressQwerty(PhysicalKey.Digit1, RawInputModifiers.Control);
+        Assert.IsType<HomeView>(Visible(window));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void Theme_colours_reach_the_brushes_and_a_saved_language_shows()
+    {
+        ThemeService.ApplyThemeColors(new Dictionary<string, string> { ["AccentColor"] = "#ff0000" });
+        Assert.Equal(Avalonia.Media.Colors.Red, ((Avalonia.Media.ISolidColorBrush)Application.Current!.FindResource("AccentBrush")!).Color);
+        ThemeService.ResetAll();
+        Assert.Equal(Avalonia.Media.Color.Parse("#4ec5e6"), ((Avalonia.Media.ISolidColorBrush)Application.Current!.FindResource("AccentBrush")!).Color);
+
+        new AppSettingsService().SetLanguage("ar");
+        var (window, _) = Open();
+        Assert.Equal("ar", Localizer.Instance.Language);
+        Assert.Equal(FlowDirection.RightToLeft, window.FlowDirection);
+        new AppSettingsService().SetLanguage("en");
+        Localizer.Instance.SetLanguage("en");
+        Assert.Equal(FlowDirection.LeftToRight, window.FlowDirection);
+        window.Close();
+    }
+}
