@@ -14,7 +14,7 @@ public static class WebStandIn
     public static string Rewrite(string url)
     {
         if (string.IsNullOrWhiteSpace(Base) || !Uri.TryCreate(url, UriKind.Absolute, out var uri)
-            || (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp) || url.StartsWith(Base))
+            || (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp) || uri.IsLoopback)
             return url;
         return Base + "/" + uri.Host + uri.PathAndQuery;
     }
