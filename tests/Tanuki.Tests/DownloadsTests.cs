@@ -1,0 +1,68 @@
+using Avalonia.Headless.XUnit;
+using SkiaSharp;
+using Tanuki.Services;
+using Tanuki.Services.Sources;
+using Tanuki.ViewModels;
+using Xunit;
+
+namespace Tanuki.Tests;
+
+public class DownloadsTests
+{
+    /// <summary>A small page image.</summary>
+    internal static byte[] Png()
+    {
+        using var bmp = new SKBitmap(8, 12);
+        bmp.Erase(SKColors.Teal);
+        return bmp.Encode(SKEncodedImageFormat.Png, 100).ToArray();
+    }
+
+    // On the dispatcher thread, as in the app: the queue reports progress there.
+    [AvaloniaFact]
+    public async Task Queued_job_shows_and_its_progress_moves()
+    {
+        var http = WebStandIn.CreateClient();
+        var downloads = new DownloadService(http);
+        var sources = new SourceManager();
+        var mangadex = new MangaDexSource(http);
+        sources.Register(mangadex);
+        var queue = new DownloadQueueService(downloads, sources);
+        var vm = new DownloadsViewModel(downloads, queue);
+        var seen = new List<string>();
+        queue.Changed += () => seen.AddRange(vm.Queue.Select(q => $"{q.Title}: {q.Status}"));
+
+        const string samurai = "4e91688e-5d31-4a6f-be58-9965c5ebb1ab", fox = "d5d8e73d-eb8e-4be7-b7ff-06e17fd408f3";
+        var (two, one) = ((await mangadex.GetChaptersAsync(samurai)).Take(2).ToList(), (await mangadex.GetChaptersAsync(fox)).Take(1).ToList());
+        queue.Enqueue("mangadex", samurai, "Daidokoro Samurai", "", "", two);
+        queue.Enqueue("mangadex", fox, "The Fox Shrine Detective", "", "", one);
+        Assert.Equal(new[] { "Daidokoro Samurai: DOWNLOADING 0/2", "The Fox Shrine Detective: QUEUED #1" },
+            vm.Queue.Select(q => $"{q.Title}: {q.Status}"));
+
+        for (var i = 0; i < 600 && queue.Jobs.Count > 0; i++) await Task.Delay(100);
+        Assert.True(vm.IsQueueEmpty);
+        Assert.Contains("Daidokoro Samurai: DOWNLOADING 1/2", seen);
+        Assert.Contains("The Fox Shrine Detective: DOWNLOADING 0/1", seen);
+        // A finished job shows on disk.
+        Assert.Contains(vm.Series, s => s.Title == "Daidokoro Samurai" && s.Chapters.Count == 2);
+        downloads.RemoveManga("mangadex", samurai);
+        downloads.RemoveManga("mangadex", fox);
+    }
+
+    [Fact]
+    public async Task Downloaded_chapter_opens_the_reader()
+    {
+        var downloads = new DownloadService(WebStandIn.CreateClient());
+        var page = Path.Combine(Directory.CreateTempSubdirectory("tanuki-dl-").FullName, "001.png");
+        File.WriteAllBytes(page, Png());
+        var (mangaId, _) = await downloads.ImportFilesAsync([page], new Progress<double>());
+
+        var vm = new DownloadsViewModel(downloads, new DownloadQueueService(downloads, new SourceManager()));
+        vm.RefreshCommand.Execute(null);
+        var chapter = Assert.Single(vm.Series.SelectMany(s => s.Chapters), c => c.MangaId == mangaId);
+        string? opened = null;
+        vm.ReadChapterRequested += (s, m, c) => opened = $"{s}/{m}/{c}";
+        vm.OpenChapterCommand.Execute(chapter);
+        Assert.Equal($"local/{mangaId}/{downloads.GetDownloadedChapters("local", mangaId)[0]}", opened);
+        downloads.RemoveManga("local", mangaId);
+    }
+}
