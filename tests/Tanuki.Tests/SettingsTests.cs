@@ -1,3 +1,4 @@
+using Avalonia.Headless.XUnit;
 using Tanuki.Services;
 using Tanuki.ViewModels;
 using Xunit;
@@ -10,7 +11,8 @@ public class SettingsTests
         new(new DownloadService(WebStandIn.CreateClient()), new SourceManager(), new AppSettingsService(),
             entitlement ?? new EntitlementService(WebStandIn.CreateClient()));
 
-    [Fact]
+    // The language and theme reach the live UI (Tr bindings, Application resources): on its thread.
+    [AvaloniaFact]
     public void Language_switch_is_live_and_saved()
     {
         var vm = NewSettings();
@@ -97,7 +99,7 @@ public class SettingsTests
         Assert.Null(saved.AppIconPath);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void Reset_theme_clears_saved_colours()
     {
         new AppSettingsService().SetThemeColor("InkColor", "#123456");
