@@ -8,7 +8,7 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using PDFtoImage;
-using SharpCompress.Archives;
+using SharpCompress.Readers;
 using SkiaSharp;
 
 namespace Tanuki.Services;
@@ -220,14 +220,13 @@ public sealed class DownloadService
     }
 
     /// <summary>
-    /// SharpCompress reads both zip and RAR (solid ones too, entry by entry); image entries are
+    /// SharpCompress's forward-only reader takes both zip and RAR (solid ones too); image entries are
     /// written out, then numbered in the natural order of their names.
     /// </summary>
     private static int Unpack(string file, string dir)
     {
         var found = new List<(string Name, string Path)>();
-        using (var archive = ArchiveFactory.Open(file))
-        using (var reader = archive.ExtractAllEntries())
+        using (var reader = ReaderFactory.Open(file))
             while (reader.MoveToNextEntry())
             {
                 var key = reader.Entry.Key ?? "";
