@@ -295,7 +295,9 @@ public sealed class DownloadService
     public List<string> GetLocalPages(string sourceId, string mangaId, string chapterId)
     {
         var dir = ChapterDir(sourceId, mangaId, chapterId);
-        return Directory.Exists(dir) ? Directory.EnumerateFiles(dir).Where(IsImage).Order(StringComparer.Ordinal).ToList() : [];
+        // An audio chapter lists its one track (audio.ext), which the reader plays.
+        return Directory.Exists(dir) ? Directory.EnumerateFiles(dir).Where(f => IsImage(f) || Path.GetFileNameWithoutExtension(f) == "audio")
+            .Order(StringComparer.Ordinal).ToList() : [];
     }
 
     public string? GetLocalEpub(string sourceId, string mangaId, string chapterId)
