@@ -80,4 +80,40 @@ public class SourceTests
         Assert.Equal(WebStandIn.Base + "/api.mangadex.org/manga?limit=1", WebStandIn.Rewrite("https://api.mangadex.org/manga?limit=1"));
         Assert.Equal("file:///tmp/a.mp3", WebStandIn.Rewrite("file:///tmp/a.mp3"));
     }
+
+    /// <summary>Downloads, through DownloadService as the queue calls it, the first chapter whose id ends
+    /// with <paramref name="idEnd"/> among a source's home titles, and reads it back.</summary>
+    [Theory]
+    [InlineData("archive-comics", "read-pages", "pages")]
+    [InlineData("archive-comics", ".cbz", "pages")]
+    [InlineData("archive-comics", ".cbr", "pages")]
+    [InlineData("archive-textbooks", ".pdf", "pages")]
+    [InlineData("archive-textbooks", ".epub", "epub")]
+    [InlineData("archive-audiobooks", ".mp3", "audio")]
+    [InlineData("gutenberg", "-epub", "epub")]
+    [InlineData("librivox", "", "audio")]
+    public async Task Downloads_a_chapter_and_reads_it_back(string id, string idEnd, string kind)
+    {
+        var source = Create(id);
+        var downloads = new DownloadService(WebStandIn.CreateClient());
+        foreach (var item in (await source.GetHomePageSectionsAsync()).SelectMany(s => s.Items))
+        {
+            var chapter = (await source.GetChaptersAsync(item.MangaId)).FirstOrDefault(c => c.Id.EndsWith(idEnd, StringComparison.OrdinalIgnoreCase));
+            if (chapter == null) continue;
+            var result = Assert.Single(await downloads.DownloadChaptersAsync(id, item.MangaId, [chapter],
+                (cid, _) => source.GetChapterDetailsAsync(item.MangaId, cid), item.Title, item.Image, source.Info.WebsiteBaseUrl));
+            Assert.True(result.Success, result.Error);
+            var pages = downloads.GetLocalPages(id, item.MangaId, chapter.Id);
+            var epub = downloads.GetLocalEpub(id, item.MangaId, chapter.Id);
+            switch (kind)
+            {
+                case "pages": Assert.True(pages.Count > 1); Assert.Null(epub); break;
+                case "epub": Assert.NotEmpty(new EpubParser().Parse(epub!)); break;
+                default: Assert.StartsWith("audio.", Path.GetFileName(Assert.Single(pages))); break;
+            }
+            Assert.Equal(item.Title, downloads.GetCachedMangaInfo(id, item.MangaId)!.Title);
+            return;
+        }
+        Assert.Fail("no chapter ending with " + idEnd);
+    }
 }
