@@ -61,7 +61,7 @@ partial class HomeView
                 .Ancestor(typeof(ItemsControl), 0)
                 .Property(StyledElement.DataContextProperty, PropertyInfoAccessorFactory.CreateAvaloniaPropertyAccessor)
                 .TypeCast<HomeViewModel>()
-                .Property(CompiledAvaloniaXaml.XamlIlHelpers.cup(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
+                .Property(FolderBindingProps.cup(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
                 .Build()));
             // An empty binding path passes the whole folder item, so the command knows which row
             // was clicked.
@@ -97,11 +97,11 @@ partial class HomeView
             folderButton.Content = border;
             // Background and border brush read the same property through different converters, so
             // a selected row changes fill and outline together.
-            border.Bind(Border.BackgroundProperty, new CompiledBindingExtension(PathTo(CompiledAvaloniaXaml.XamlIlHelpers.cus()))
+            border.Bind(Border.BackgroundProperty, new CompiledBindingExtension(PathTo(FolderBindingProps.cus()))
             {
                 Converter = (IValueConverter)root.FindResource("SelectedFolderBg")
             });
-            border.Bind(Border.BorderBrushProperty, new CompiledBindingExtension(PathTo(CompiledAvaloniaXaml.XamlIlHelpers.cus()))
+            border.Bind(Border.BorderBrushProperty, new CompiledBindingExtension(PathTo(FolderBindingProps.cus()))
             {
                 Converter = (IValueConverter)root.FindResource("SelectedFolderBorder")
             });
@@ -129,7 +129,7 @@ partial class HomeView
             var colorView = new ColorView();
             // TwoWay lets the picker write the chosen colour back to the item, while ColorChanged
             // also notifies the view.
-            colorView.Bind(ColorView.ColorProperty, new CompiledBindingExtension(PathTo(CompiledAvaloniaXaml.XamlIlHelpers.cuv()))
+            colorView.Bind(ColorView.ColorProperty, new CompiledBindingExtension(PathTo(FolderBindingProps.cuv()))
             {
                 Mode = BindingMode.TwoWay
             });
@@ -144,7 +144,7 @@ partial class HomeView
             colorSwatch.Content = swatchDot;
             // The dot is filled from a separate property through HexToBrush, so it shows the
             // stored value rather than the picker's live Color.
-            swatchDot.Bind(Shape.FillProperty, new CompiledBindingExtension(PathTo(CompiledAvaloniaXaml.XamlIlHelpers.cuy()))
+            swatchDot.Bind(Shape.FillProperty, new CompiledBindingExtension(PathTo(FolderBindingProps.cuy()))
             {
                 Converter = (IValueConverter)root.FindResource("HexToBrush")
             });
@@ -157,7 +157,7 @@ partial class HomeView
             // when it is true, so exactly one of them occupies column 1.
             nameText.Bind(Visual.IsVisibleProperty, new CompiledBindingExtension(new CompiledBindingPathBuilder()
                 .Not()
-                .Property(CompiledAvaloniaXaml.XamlIlHelpers.cvb(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
+                .Property(FolderBindingProps.cvb(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
                 .Build()));
             nameText.Classes.Add("body");
             nameText.FontSize = 12;
@@ -173,9 +173,9 @@ partial class HomeView
             {
                 Converter = (IMultiValueConverter)root.FindResource("FolderDisplayName")
             };
-            displayNameBinding.Bindings.Add(new CompiledBindingExtension(PathTo(CompiledAvaloniaXaml.XamlIlHelpers.cvh())));
-            displayNameBinding.Bindings.Add(new CompiledBindingExtension(PathTo(CompiledAvaloniaXaml.XamlIlHelpers.cvk())));
-            displayNameBinding.Bindings.Add(new CompiledBindingExtension(PathTo(CompiledAvaloniaXaml.XamlIlHelpers.cvm()))
+            displayNameBinding.Bindings.Add(new CompiledBindingExtension(PathTo(FolderBindingProps.cvh())));
+            displayNameBinding.Bindings.Add(new CompiledBindingExtension(PathTo(FolderBindingProps.cvk())));
+            displayNameBinding.Bindings.Add(new CompiledBindingExtension(PathTo(FolderBindingProps.cvm()))
             {
                 Source = Localizer.Instance
             });
@@ -187,11 +187,11 @@ partial class HomeView
             Grid.SetColumn(nameBox, 1);
             // The rename box edits the first of those properties directly through TwoWay, so typed
             // text reaches the item before the key or focus handlers run.
-            nameBox.Bind(TextBox.TextProperty, new CompiledBindingExtension(PathTo(CompiledAvaloniaXaml.XamlIlHelpers.cvh()))
+            nameBox.Bind(TextBox.TextProperty, new CompiledBindingExtension(PathTo(FolderBindingProps.cvh()))
             {
                 Mode = BindingMode.TwoWay
             });
-            nameBox.Bind(Visual.IsVisibleProperty, new CompiledBindingExtension(PathTo(CompiledAvaloniaXaml.XamlIlHelpers.cvb())));
+            nameBox.Bind(Visual.IsVisibleProperty, new CompiledBindingExtension(PathTo(FolderBindingProps.cvb())));
             nameBox.Bind(TemplatedControl.FontFamilyProperty, new DynamicResourceExtension("BodyFont"));
             nameBox.FontSize = 12;
             nameBox.Bind(TemplatedControl.ForegroundProperty, new DynamicResourceExtension("InkBrush"));
@@ -221,7 +221,7 @@ partial class HomeView
             // StringFormat "{0}" with one inner binding turns the detail value into a string,
             // whatever its type.
             var detailBinding = new MultiBinding { StringFormat = "{0}" };
-            detailBinding.Bindings.Add(new CompiledBindingExtension(PathTo(CompiledAvaloniaXaml.XamlIlHelpers.cvp())));
+            detailBinding.Bindings.Add(new CompiledBindingExtension(PathTo(FolderBindingProps.cvp())));
             detailText.Bind(TextBlock.TextProperty, detailBinding);
 
             return folderButton;
@@ -236,5 +236,24 @@ partial class HomeView
                 .Property(property, PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
                 .Build();
     }
+}
+/// <summary>
+/// The property infos FolderTemplateBuilder binds through (named apart from the XamlIlHelpers type
+/// Avalonia's compiler emits).
+/// </summary>
+internal static class FolderBindingProps
+{
+    private static IPropertyInfo P<T, V>(string name, Func<T, V> get, Action<T, V>? set = null) =>
+        new ClrPropertyInfo(name, o => get((T)o), set is null ? null : (o, v) => set((T)o, (V)v!), typeof(V));
+
+    public static IPropertyInfo cup() => P<HomeViewModel, CommunityToolkit.Mvvm.Input.IRelayCommand<FolderViewModel?>>(nameof(HomeViewModel.SelectFolderCommand), x => x.SelectFolderCommand);
+    public static IPropertyInfo cus() => P<FolderViewModel, bool>(nameof(FolderViewModel.IsSelected), x => x.IsSelected);
+    public static IPropertyInfo cuv() => P<FolderViewModel, Color>(nameof(FolderViewModel.PickerColor), x => x.PickerColor, (x, v) => x.PickerColor = v);
+    public static IPropertyInfo cuy() => P<FolderViewModel, string>(nameof(FolderViewModel.Color), x => x.Color);
+    public static IPropertyInfo cvb() => P<FolderViewModel, bool>(nameof(FolderViewModel.IsEditing), x => x.IsEditing);
+    public static IPropertyInfo cvh() => P<FolderViewModel, string>(nameof(FolderViewModel.Name), x => x.Name, (x, v) => x.Name = v);
+    public static IPropertyInfo cvk() => P<FolderViewModel, bool>(nameof(FolderViewModel.IsDefault), x => x.IsDefault);
+    public static IPropertyInfo cvm() => P<Localizer, string>(nameof(Localizer.Language), x => x.Language);
+    public static IPropertyInfo cvp() => P<FolderViewModel, int>(nameof(FolderViewModel.MangaCount), x => x.MangaCount);
 }
 #pragma warning restore 1591

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
@@ -19,6 +20,26 @@ namespace Tanuki.Views;
 
 public partial class HomeView : UserControl
 {
+    // ---- Drag state: a folder row or a library card, pressed, moved and released ----
+    private Point _pressPos;
+    private FolderViewModel? _pressedFolder;
+    private bool _folderDragging;
+    private Control? _folderDragSource;
+    private Border? _folderGhost;
+    private Button? _highlightedFolderRow;
+    private bool _folderDropAtEnd;
+    private bool _folderReflowSettling;
+    private readonly List<Control> _shiftedFolders = new();
+    private Border? _folderDropGlow;
+    private bool _folderGlowVisible;
+    private int _folderGlowGen; // a hide or a newer glow stops an in-flight grow-in
+    private readonly HashSet<MenuItem> _recolorWired = new();
+    private LibraryItem? _pressedManga;
+    private StackPanel? _mangaDragSource;
+    private bool _mangaDragging;
+    private Border? _mangaGhost;
+    private Button? _highlightedFolder; // the folder row a dragged card is over
+
     // ---- Library context menu -------------------------------------------
     // Each library card supplies its LibraryItem as the menu's DataContext,
     // so the per-library actions (Check for Updates, Delete, Move to Folder)
@@ -516,5 +537,132 @@ public partial class HomeView : UserControl
         var swatch = this.GetVisualDescendants().OfType<Button>()
             .FirstOrDefault(b => b.Name == "FolderColorSwatch" && b.DataContext == folder);
         swatch?.Flyout?.ShowAt(swatch);
+    }
+
+    // ---- Drag wiring (the raw press/move/release drag of ExtensionCatalogView) ----
+
+    private void OnPress(object? sender, PointerPressedEventArgs e)
+    {
+        if (!e.GetCurrentPoint(this).Properties.IsLeftButtonPressed || e.Source is not Visual v) return;
+        _pressPos = e.GetPosition(this);
+        // The swatch opens the colour picker and the rename box takes text: neither starts a drag.
+        if (FindFolderButton(v) is { Tag: FolderViewModel folder } row)
+        {
+            if (FindSwatch(v) is null && !folder.IsEditing) (_pressedFolder, _folderDragSource) = (folder, row);
+        }
+        else (_pressedManga, _mangaDragSource) = FindMangaItemAndPanel(v);
+    }
+
+    private void OnMove(object? sender, PointerEventArgs e)
+    {
+        if (_pressedFolder is not null) OnFolderPointerMoved(e);
+        else if (_pressedManga is not null) OnMangaPointerMoved(e);
+    }
+
+    // A card drag: past 8 px its cover follows the pointer, and the folder row under it lights up.
+    private void OnMangaPointerMoved(PointerEventArgs e)
+    {
+        if (!e.GetCurrentPoint(this).Properties.IsLeftButtonPressed) { e.Pointer.Capture(null); ResetDrag(); return; }
+        var p = e.GetPosition(this);
+        if (_mangaGhost is null)
+        {
+            if (System.Math.Abs(p.X - _pressPos.X) < 8 && System.Math.Abs(p.Y - _pressPos.Y) < 8) return;
+            _mangaDragging = true;
+            e.Pointer.Capture(this);
+            Cursor = new Cursor(StandardCursorType.Hand);
+            if (_mangaDragSource is not null) _mangaDragSource.Opacity = 0;
+            _mangaGhost = new Border { Width = 138, Height = 190, Opacity = 0.85, CornerRadius = new CornerRadius(12),
+                ClipToBounds = true, IsHitTestVisible = false, BoxShadow = BoxShadows.Parse("0 8 24 #AA000000"),
+                Background = new SolidColorBrush(Color.Parse("#14151c")),
+                Child = new Image { Source = _pressedManga?.CoverBitmap, Stretch = Stretch.UniformToFill } };
+            this.FindControl<Canvas>("DragOverlay")?.Children.Add(_mangaGhost);
+        }
+        Canvas.SetLeft(_mangaGhost, p.X - 69);
+        Canvas.SetTop(_mangaGhost, p.Y - 95);
+        var row = FindFolderButton(this.InputHitTest(p) as Visual);
+        if (row == _highlightedFolder) return;
+        ClearFolderHighlight();
+        if (row is null) return;
+        row.BorderBrush = new SolidColorBrush(DropBarColor());
+        row.Background = new SolidColorBrush(DropBarColor(), 0.15);
+        _highlightedFolder = row;
+    }
+
+    // A folder drops above the glowing row (below the last one); a card drops into the lit folder,
+    // before the card under it, or at the end on the grid's free space.
+    private void OnRelease(object? sender, PointerReleasedEventArgs e)
+    {
+        if (DataContext is HomeViewModel vm && (_folderDragging || _mangaDragging))
+        {
+            e.Pointer.Capture(null);
+            var hit = this.InputHitTest(e.GetPosition(this)) as Visual;
+            if (_pressedFolder is not null && _highlightedFolderRow?.Tag is FolderViewModel target)
+                vm.ReorderFolder(_pressedFolder, target, _folderDropAtEnd);
+            else if (_pressedManga is not null && _highlightedFolder?.Tag is FolderViewModel folder)
+            {
+                vm.SetContextItemCommand.Execute(_pressedManga);
+                vm.MoveMangaToFolderCommand.Execute(folder);
+            }
+            else if (_pressedManga is not null && hit is not null && FindMangaItemAndPanel(hit).item is { } other)
+                vm.ReorderManga(_pressedManga, other);
+            else if (_pressedManga is not null && hit is not null && IsWithin(hit, "LibraryScroll"))
+                vm.MoveMangaToEnd(_pressedManga);
+        }
+        ResetDrag();
+    }
+
+    // End any drag: ghosts gone, rows and cards back in place, nothing highlighted.
+    private void ResetDrag()
+    {
+        HideFolderGlow();
+        RemoveFolderGhost();
+        ClearFolderReflow();
+        ClearFolderHighlight();
+        if (_mangaGhost is not null) this.FindControl<Canvas>("DragOverlay")?.Children.Remove(_mangaGhost);
+        if (_mangaDragSource is not null) _mangaDragSource.Opacity = 1;
+        (_mangaGhost, _mangaDragSource, _pressedManga, _mangaDragging) = (null, null, null, false);
+        (_highlightedFolderRow, _folderDropAtEnd, _pressedFolder, _folderDragging) = (null, false, null, false);
+        Cursor = Cursor.Default;
+    }
+
+    // Slide a row by (dx, dy) from its slot, easing in with a slight overshoot.
+    private static async Task SlideToAsync(Control row, double dx, double dy)
+    {
+        var t = new TranslateTransform();
+        row.RenderTransform = t;
+        for (int step = 1; step <= 12; step++)
+        {
+            double k = EaseOutBack(step / 12.0);
+            (t.X, t.Y) = (dx * k, dy * k);
+            await Task.Delay(15);
+        }
+    }
+
+    // The drop bar's colour: the theme's DropBarColor (ThemeService writes a Color), else the accent.
+    private static Color DropBarColor() =>
+        Application.Current?.TryFindResource("DropBarColor", out var v) == true && v is Color c ? c : Color.Parse("#4ec5e6");
+
+    // The drop bar's glow in its colour, e.g. (16, 4, 153) gives "0 0 16 4 #994ec5e6".
+    private static string DropGlowShadow(double blur, double spread, int alpha)
+    {
+        var c = DropBarColor();
+        return string.Create(CultureInfo.InvariantCulture, $"0 0 {blur:0.#} {spread:0.#} #{alpha:X2}{c.R:X2}{c.G:X2}{c.B:X2}");
+    }
+
+    // Back-ease overshoot curve: 0 to 1 with a peak of about 1.1.
+    private static double EaseOutBack(double t)
+    {
+        const double c1 = 1.70158;
+        const double c3 = c1 + 1;
+        return 1 + c3 * System.Math.Pow(t - 1, 3) + c1 * System.Math.Pow(t - 1, 2);
+    }
+
+    // Report the cards in view (150 x 295 slots, 22 px side margins) so the view model loads the
+    // covers near them and releases the far ones.
+    private void LibraryScroll_ScrollChanged(object? sender, ScrollChangedEventArgs e)
+    {
+        if (sender is not ScrollViewer sv || DataContext is not HomeViewModel vm) return;
+        int cols = System.Math.Max(1, (int)((sv.Viewport.Width - 44) / 150));
+        vm.UpdateVisibleRange((int)(sv.Offset.Y / 295) * cols, ((int)((sv.Offset.Y + sv.Viewport.Height) / 295) + 1) * cols - 1);
     }
 }
