@@ -11,18 +11,7 @@ using Tanuki.ViewModels;
 using Tanuki.Views;
 using Xunit;
 
-// Avalonia tests run headless with Skia, so that page images are really decoded.
-[assembly: AvaloniaTestApplication(typeof(Tanuki.Tests.HeadlessApp))]
-
 namespace Tanuki.Tests;
-
-public class HeadlessApp : Application
-{
-    public override void Initialize() => Styles.Add(new Avalonia.Themes.Fluent.FluentTheme());
-
-    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<HeadlessApp>().UseSkia()
-        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
-}
 
 public class ReaderTests
 {

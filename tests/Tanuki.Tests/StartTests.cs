@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Media;
 using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using Tanuki.Services;
@@ -10,14 +11,10 @@ using Tanuki.ViewModels;
 using Tanuki.Views;
 using Xunit;
 
-[assembly: AvaloniaTestApplication(typeof(Tanuki.Tests.StartTests))]
-
 namespace Tanuki.Tests;
 
 public class StartTests
 {
-    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
-
     private static (MainWindow, MainWindowViewModel) Open()
     {
         var window = App.CreateMainWindow(App.BuildServices());

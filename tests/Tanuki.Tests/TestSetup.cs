@@ -1,13 +1,20 @@
 using System.Runtime.CompilerServices;
+using Avalonia;
+using Avalonia.Headless;
 using Xunit;
 
 // The services share one data folder per test run (AppPaths resolves it once), so tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+// Avalonia tests run on the app itself (its resources and theme), drawn with Skia so that images really decode.
+[assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(Tanuki.Tests.TestSetup))]
 
 namespace Tanuki.Tests;
 
-internal static class TestSetup
+public static class TestSetup
 {
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseSkia()
+        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+
     /// <summary>A data folder of the run's own, and the web stand-in that .ci/run starts (port 8765 unless set).</summary>
     public static readonly string DataDir = Path.Combine(Path.GetTempPath(), "tanuki-tests-" + Guid.NewGuid().ToString("N"));
 
