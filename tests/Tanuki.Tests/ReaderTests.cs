@@ -9,6 +9,7 @@ using Tanuki.Services;
 using Tanuki.Services.Sources;
 using Tanuki.ViewModels;
 using Tanuki.Views;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace Tanuki.Tests;
@@ -89,12 +90,17 @@ public class ReaderTests
             Assert.Equal(start + step, _history.GetLastRead("local", mangaId)!.PageNumber);
         }
 
-        await _reader.OpenChapterAsync("local", mangaId, chapterId, _history.GetLastRead("local", mangaId)!.PageNumber);
-        Assert.Equal((ReadingMode.LongStrip, 123.0), (_reader.Mode, _reader.ScrollOffset));
-        Assert.Equal("Page 5 / 5", _reader.PageLabel);
+        // Reopened through the app's read path, from History: MainWindowViewModel passes the page reached.
+        var main = App.BuildServices().GetRequiredService<MainWindowViewModel>();
+        main.History.RefreshCommand.Execute(null);
+        main.History.ResumeReadingCommand.Execute(main.History.Items.First(i => i.MangaId == mangaId));
+        var reader = main.Reader;
+        await Until(() => reader.IsOpen && reader.TotalPages == 5);
+        Assert.Equal((ReadingMode.LongStrip, 123.0), (reader.Mode, reader.ScrollOffset));
+        Assert.Equal("Page 5 / 5", reader.PageLabel);
         Assert.Equal(5, _history.GetLastRead("local", mangaId)!.TotalPages);
-        Assert.StartsWith("Chapter ", _reader.ChapterLabel);
-        _reader.CloseCommand.Execute(null);
+        Assert.StartsWith("Chapter ", reader.ChapterLabel);
+        reader.CloseCommand.Execute(null);
     }
 
     [AvaloniaFact]
