@@ -16,7 +16,7 @@ namespace Tanuki.Tests;
 
 public class ReaderTests
 {
-    private static readonly byte[] Png = Convert.FromBase64String(
+    internal static readonly byte[] Png = Convert.FromBase64String(
         "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
 
     private readonly HttpClient _http = WebStandIn.CreateClient();

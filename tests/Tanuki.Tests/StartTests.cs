@@ -50,6 +50,24 @@ public class StartTests
     }
 
     [AvaloniaFact]
+    public void Saved_wallpaper_and_icon_are_applied_at_start()
+    {
+        var png = Path.Combine(TestSetup.DataDir, "picked.png");
+        File.WriteAllBytes(png, ReaderTests.Png);
+        var settings = new AppSettingsService();
+        settings.SetWallpaper(png);
+        settings.SetAppIcon(png);
+        var (window, vm) = Open();
+        Assert.True(vm.HasWallpaperImage);
+        Assert.False(vm.HasWallpaperVideo);
+        Assert.NotNull(vm.AppIconPath);
+        Assert.NotNull(window.Icon);
+        settings.SetWallpaper("");
+        settings.SetAppIcon("");
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public void Theme_colours_reach_the_brushes_and_a_saved_language_shows()
     {
         ThemeService.ApplyThemeColors(new Dictionary<string, string> { ["AccentColor"] = "#ff0000" });
