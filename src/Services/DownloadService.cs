@@ -109,8 +109,10 @@ public sealed class DownloadService
                 var tmp = WorkDir();
                 try
                 {
-                    var details = await getDetails(ch.Id, ct);
-                    var pages = await StoreChapterAsync(details, tmp, referer, ct);
+                    // Off the UI thread from here, so that each progress report reaches the caller
+                    // before the method's completion does.
+                    var details = await getDetails(ch.Id, ct).ConfigureAwait(false);
+                    var pages = await StoreChapterAsync(details, tmp, referer, ct).ConfigureAwait(false);
                     WriteJson(Path.Combine(tmp, "meta.json"), new ChapterMeta { ChapterNumber = ch.ChapterNumber, VolumeNumber = ch.VolumeNumber, PageCount = pages });
                     Directory.CreateDirectory(SeriesDir(sourceId, mangaId));
                     Directory.Move(tmp, ChapterDir(sourceId, mangaId, ch.Id));

@@ -38,11 +38,11 @@ public class LibraryTests
     }
 
     /// <summary>The view model once its constructor's first load has filled the list.</summary>
-    private static async Task<HomeViewModel> Home(HistoryService? history = null)
+    private static async Task<HomeViewModel> Home(HistoryService? history = null, SourceManager? sources = null)
     {
         var http = WebStandIn.CreateClient();
         var downloads = new DownloadService(http);
-        var sources = new SourceManager();
+        sources ??= new SourceManager();
         var vm = new HomeViewModel(downloads, new DownloadQueueService(downloads, sources), sources, history ?? new HistoryService(),
             new FolderService(), new AppSettingsService(), new LibraryOrderService(), http);
         await Until(() => vm.LibraryBadge.Contains('·'));
@@ -93,6 +93,26 @@ public class LibraryTests
         await vm.ImportMangaAsync(empty);
         Assert.StartsWith("Error: ", vm.ImportStatus);
         Assert.DoesNotContain(vm.LibraryItems, i => i.MangaId == Path.GetFileName(empty));
+    }
+
+    [AvaloniaFact]
+    public async Task Check_for_updates_downloads_the_new_chapters_of_a_source_series()
+    {
+        var source = SourceTests.Create("librivox");
+        var book = (await source.GetHomePageSectionsAsync())[0].Items[0];
+        var chapters = await source.GetChaptersAsync(book.MangaId);
+        var downloads = new DownloadService(WebStandIn.CreateClient());
+        await downloads.DownloadChaptersAsync("librivox", book.MangaId, chapters.Take(1).ToList(),
+            (id, _) => source.GetChapterDetailsAsync(book.MangaId, id), book.Title);
+        var sources = new SourceManager();
+        sources.Register(source);
+        var vm = await Home(sources: sources);
+
+        await vm.CheckForUpdatesAsync(vm.LibraryItems.Single(i => i.MangaId == book.MangaId));
+        Assert.Equal($"Updated: {chapters.Count - 1} new chapter(s)", vm.ImportStatus);
+        Assert.Equal(chapters.Count, downloads.GetDownloadedChapters("librivox", book.MangaId).Count);
+        await vm.CheckForUpdatesAsync(vm.LibraryItems.Single(i => i.MangaId == book.MangaId));
+        Assert.Equal("Already up to date", vm.ImportStatus);
     }
 
     [AvaloniaFact]
