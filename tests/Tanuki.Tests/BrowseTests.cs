@@ -33,12 +33,6 @@ public class BrowseTests
 
     private static BrowseTile Tile(BrowseViewModel vm, string title) => vm.Featured!.Items.Single(t => t.Title == title);
 
-    private static async Task Until(Func<bool> done, int seconds = 60)
-    {
-        for (var end = DateTime.UtcNow.AddSeconds(seconds); !done(); await Task.Delay(100))
-            Assert.True(DateTime.UtcNow < end, "timed out");
-    }
-
     [Fact]
     public async Task Home_shows_featured_then_rows_and_view_more()
     {
@@ -51,7 +45,7 @@ public class BrowseTests
         Assert.Contains(vm.Tags, t => t.Tag.Label == "Cooking");
         // Covers go through CoverCache.
         var cover = vm.Featured.Items[0].Image!;
-        await Until(() => CoverCache.TryRead(cover) is not null, 10);
+        await TestSetup.Until(() => CoverCache.TryRead(cover) is not null, 10);
 
         await vm.ViewMoreCommand.ExecuteAsync(vm.Sections[0]);
         Assert.True(vm.IsResultsShown);
@@ -175,13 +169,13 @@ public class BrowseTests
         Assert.Equal(vm.Chapters[0].Chapter.Id, Assert.Single(job.Chapters).Id);
         Assert.Equal((1, 1), (home, changed));
         // The row is marked as its chapter lands on disk.
-        await Until(() => vm.Chapters[0].IsDownloaded);
+        await TestSetup.Until(() => vm.Chapters[0].IsDownloaded);
 
-        await Until(() => b.Queue.GetActiveJob("mangadex", job.MangaId) is null);
+        await TestSetup.Until(() => b.Queue.GetActiveJob("mangadex", job.MangaId) is null);
         vm.DownloadAllCommand.Execute(null);
         Assert.Equal(vm.Chapters.Skip(1).Select(r => r.Chapter.Id), jobs[1].Chapters.Select(c => c.Id));
         Assert.NotEqual("", vm.JobText);
-        await Until(() => vm.Chapters.All(r => r.IsDownloaded), 180);
+        await TestSetup.Until(() => vm.Chapters.All(r => r.IsDownloaded), 180);
     }
 
     /// <summary>A source of six titles listed two a page; the rest of its calls are not used here.</summary>

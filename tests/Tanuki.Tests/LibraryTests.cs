@@ -15,9 +15,6 @@ namespace Tanuki.Tests;
 /// <summary>The Library screen through HomeViewModel over the real services, on the UI thread.</summary>
 public class LibraryTests
 {
-    private static readonly byte[] Png = Convert.FromBase64String(
-        "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
-
     private static string Name() => "Lib " + Guid.NewGuid().ToString("N")[..10];
 
     private static string Temp() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tanuki-lib-" + Guid.NewGuid().ToString("N"))).FullName;
@@ -27,14 +24,8 @@ public class LibraryTests
     {
         var dir = Path.Combine(Temp(), title);
         foreach (var ch in chapters)
-            File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(Path.Combine(dir, ch)).FullName, "1.png"), Png);
+            File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(Path.Combine(dir, ch)).FullName, "1.png"), TestSetup.Png);
         return dir;
-    }
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (int i = 0; i < 500 && !done(); i++) await Task.Delay(10);
-        Assert.True(done());
     }
 
     /// <summary>The view model once its constructor's first load has filled the list.</summary>
@@ -45,7 +36,7 @@ public class LibraryTests
         sources ??= new SourceManager();
         var vm = new HomeViewModel(downloads, new DownloadQueueService(downloads, sources), sources, history ?? new HistoryService(),
             new FolderService(), new AppSettingsService(), new LibraryOrderService(), http);
-        await Until(() => vm.LibraryBadge.Contains('·'));
+        await TestSetup.Until(() => vm.LibraryBadge.Contains('·'));
         vm.SelectFolderCommand.Execute(vm.FolderList.First(f => f.IsDefault));
         return vm;
     }
@@ -58,14 +49,14 @@ public class LibraryTests
         var cbz = Path.Combine(Temp(), a + ".cbz");
         using (var zip = ZipFile.Open(cbz, ZipArchiveMode.Create))
         using (var page = zip.CreateEntry("1.png").Open())
-            page.Write(Png);
+            page.Write(TestSetup.Png);
         await vm.ImportFilesAsync([cbz]);
         Assert.Equal("Imported 1 chapter(s)", vm.ImportStatus);
         await vm.ImportMangaAsync(Chapters(b, "ch1", "ch2"));
 
         var item = vm.FilteredLibraryItems.Single(i => i.MangaId == b);
         Assert.Equal((b, 2), (item.Title, item.ChapterCount));
-        await Until(() => item.CoverBitmap is not null);
+        await TestSetup.Until(() => item.CoverBitmap is not null);
         Assert.Contains(vm.FilteredLibraryItems, i => i.Title == a && i.ChapterCount == 1);
         Assert.Equal($"{vm.LibraryItems.Count} SERIES · {vm.LibraryItems.Sum(i => i.ChapterCount)} CHAPTERS", vm.LibraryBadge);
 
@@ -130,7 +121,7 @@ public class LibraryTests
         Assert.Equal(title, vm.HeroTitle);
         Assert.Equal("CONTINUE READING · Chapter 2", vm.HeroMeta);
         Assert.Equal(("Page 2 / 4", 140.0), (vm.HeroProgress, vm.HeroProgressWidth));
-        await Until(() => vm.HeroCover is not null);
+        await TestSetup.Until(() => vm.HeroCover is not null);
         Assert.Equal("P2/4 · Ch2/2", vm.LibraryItems.Single(i => i.MangaId == id).ProgressBadge);
 
         string? opened = null;

@@ -16,9 +16,6 @@ namespace Tanuki.Tests;
 
 public class ReaderTests
 {
-    internal static readonly byte[] Png = Convert.FromBase64String(
-        "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
-
     private readonly HttpClient _http = WebStandIn.CreateClient();
     private readonly AppSettingsService _settings = new();
     private readonly HistoryService _history = new();
@@ -32,16 +29,6 @@ public class ReaderTests
         _reader = new ReaderViewModel(_settings, _history, _downloads, _sources, _http);
     }
 
-    private static async Task Until(Func<bool> done, int seconds = 15)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!done())
-        {
-            Assert.True(DateTime.UtcNow < end, "timed out");
-            await Task.Delay(50);
-        }
-    }
-
     /// <summary>Imports files written by `write` into a folder of their own; returns the series and its chapter.</summary>
     private async Task<(string MangaId, string ChapterId)> ImportAsync(Action<string> write)
     {
@@ -53,7 +40,7 @@ public class ReaderTests
     }
 
     private Task<(string, string)> ImportPagesAsync(int count) =>
-        ImportAsync(dir => { for (var i = 1; i <= count; i++) File.WriteAllBytes(Path.Combine(dir, $"p{i:00}.png"), Png); });
+        ImportAsync(dir => { for (var i = 1; i <= count; i++) File.WriteAllBytes(Path.Combine(dir, $"p{i:00}.png"), TestSetup.Png); });
 
     [AvaloniaFact]
     public async Task Downloaded_chapter_turns_pages_in_each_mode_and_reopens_at_the_page_reached()
@@ -71,7 +58,7 @@ public class ReaderTests
             Assert.Equal(start, _reader.PageIndex);
             _reader.SetModeCommand.Execute(mode);
             Assert.Equal(mode, _settings.GetReadingMode("local", mangaId));
-            await Until(() => _reader.Pages.All(p => p.Image is not null));
+            await TestSetup.Until(() => _reader.Pages.All(p => p.Image is not null));
             if (mode == ReadingMode.LongStrip)
             {
                 view.DataContext = null;
@@ -80,7 +67,7 @@ public class ReaderTests
             }
             else
             {
-                await Until(() => view.IsFocused);
+                await TestSetup.Until(() => view.IsFocused);
                 window.KeyPressQwerty(PhysicalKey.ArrowRight, RawInputModifiers.None);
                 Assert.Equal(mode == ReadingMode.DoublePage ? 2 : 1, _reader.VisiblePages.Count);
             }
@@ -95,7 +82,7 @@ public class ReaderTests
         main.History.RefreshCommand.Execute(null);
         main.History.ResumeReadingCommand.Execute(main.History.Items.First(i => i.MangaId == mangaId));
         var reader = main.Reader;
-        await Until(() => reader.IsOpen && reader.TotalPages == 5);
+        await TestSetup.Until(() => reader.IsOpen && reader.TotalPages == 5);
         Assert.Equal((ReadingMode.LongStrip, 123.0), (reader.Mode, reader.ScrollOffset));
         Assert.Equal("Page 5 / 5", reader.PageLabel);
         Assert.Equal(5, _history.GetLastRead("local", mangaId)!.TotalPages);
@@ -109,7 +96,7 @@ public class ReaderTests
         var (mangaId, chapterId) = await ImportPagesAsync(3);
         File.WriteAllText(_downloads.GetLocalPages("local", mangaId, chapterId)[1], "not an image");
         await _reader.OpenChapterAsync("local", mangaId, chapterId, 0);
-        await Until(() => _reader.Pages.All(p => !p.IsLoading));
+        await TestSetup.Until(() => _reader.Pages.All(p => !p.IsLoading));
         Assert.Equal(new[] { false, true, false }, _reader.Pages.Select(p => p.IsFailed));
         _reader.NextPageCommand.Execute(null);
         _reader.NextPageCommand.Execute(null);
@@ -130,7 +117,7 @@ public class ReaderTests
         await _reader.OpenChapterAsync("mangadex", manga.MangaId, chapter.Id, 0);
         Assert.Null(_reader.ErrorText);
         Assert.Equal((manga.Title, $"Chapter {chapter.ChapterNumber}", chapter.PageCount), (_reader.Title, _reader.ChapterLabel, _reader.TotalPages));
-        await Until(() => _reader.Pages.All(p => p.Image is not null));
+        await TestSetup.Until(() => _reader.Pages.All(p => p.Image is not null));
         Assert.NotNull(PageCache.TryRead(_reader.Pages[0].Path));
         _reader.CloseCommand.Execute(null);
         // Chapters read online are not recorded.
@@ -185,11 +172,11 @@ public class ReaderTests
 
         await _reader.OpenChapterAsync("librivox", "188", track.Id, 0);
         Assert.True(_reader.IsAudio);
-        await Until(() => _reader.IsPlaying && _reader.AudioPosition >= 21);
+        await TestSetup.Until(() => _reader.IsPlaying && _reader.AudioPosition >= 21);
         Assert.Equal(30, _reader.AudioLength, 0.5);
 
         _reader.PlayPauseCommand.Execute(null);
-        await Until(() => !_reader.IsPlaying);
+        await TestSetup.Until(() => !_reader.IsPlaying);
         _reader.CloseCommand.Execute(null);
         _settings.SetAudioSkip("librivox", "188", 0, 0);
     }

@@ -57,6 +57,8 @@ public class SettingsTests
     public async Task Clean_up_removes_a_duplicate_chapter()
     {
         var downloads = new DownloadService(WebStandIn.CreateClient());
+        // Other tests share the data folder: their duplicates go first.
+        await downloads.CleanupDuplicateChaptersAsync();
         var dir = Directory.CreateTempSubdirectory("tanuki-dup-").FullName;
         var page = Path.Combine(dir, "001.png");
         File.WriteAllBytes(page, DownloadsTests.Png());

@@ -53,7 +53,7 @@ public class StartTests
     public void Saved_wallpaper_and_icon_are_applied_at_start()
     {
         var png = Path.Combine(TestSetup.DataDir, "picked.png");
-        File.WriteAllBytes(png, ReaderTests.Png);
+        File.WriteAllBytes(png, TestSetup.Png);
         var settings = new AppSettingsService();
         settings.SetWallpaper(png);
         settings.SetAppIcon(png);

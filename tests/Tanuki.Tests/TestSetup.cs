@@ -25,4 +25,15 @@ public static class TestSetup
         if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("TANUKI_WEB_STANDIN")))
             Environment.SetEnvironmentVariable("TANUKI_WEB_STANDIN", "http://127.0.0.1:8765");
     }
+
+    /// <summary>A 1x1 PNG.</summary>
+    public static readonly byte[] Png = Convert.FromBase64String(
+        "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
+
+    /// <summary>Waits for a condition the app reaches asynchronously; fails after `seconds`.</summary>
+    public static async Task Until(Func<bool> done, int seconds = 60)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(seconds); !done(); await Task.Delay(20))
+            Assert.True(DateTime.UtcNow < end, "timed out");
+    }
 }
