@@ -29,7 +29,7 @@ public sealed class StringToBrushConverter : IValueConverter
 }
 
 /// <summary>
-/// The default folder shows the localized "Library"; any other folder its own name. Bound either to
+/// The default folder, while it keeps the name "Library", shows it localized; any other name shows as it is. Bound either to
 /// the name alone, or to (name, IsDefault, Localizer.Language) so it follows a language switch.
 /// </summary>
 public sealed class FolderDisplayNameConverter : IValueConverter, IMultiValueConverter
@@ -38,7 +38,8 @@ public sealed class FolderDisplayNameConverter : IValueConverter, IMultiValueCon
         => value as string == FolderService.DefaultFolderName ? Localizer.Instance["Library"] : value;
 
     public object? Convert(IList<object?> values, Type targetType, object? parameter, CultureInfo culture)
-        => values.Count > 1 && values[1] is true ? Localizer.Instance["Library"] : values.FirstOrDefault() as string;
+        => values.Count > 1 && values[1] is true && values[0] as string == FolderService.DefaultFolderName
+            ? Localizer.Instance["Library"] : values.FirstOrDefault() as string;
 
     public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
         => throw new NotSupportedException();

@@ -12,7 +12,12 @@ public static class WindowsIcon
     private const uint WmSetIcon = 0x0080;
     private const int SmCxIcon = 11, SmCxSmIcon = 49;
 
-    public static (nint Small, nint Big) Apply(nint hwnd, string path) => Apply(hwnd, File.ReadAllBytes(path));
+    public static (nint Small, nint Big) Apply(nint hwnd, string path)
+    {
+        // Decoded first: the native call takes PNG data only, and the picker offers other formats.
+        using var bitmap = new Bitmap(path);
+        return Apply(hwnd, bitmap);
+    }
 
     public static (nint Small, nint Big) Apply(nint hwnd, Bitmap bitmap)
     {

@@ -98,6 +98,9 @@ public sealed class DownloadService
         string? title = null, string? coverUrl = null, string? referer = null,
         IProgress<DownloadBatchProgress>? progress = null, CancellationToken ct = default)
     {
+        // Off the UI thread from here, so that each progress report reaches the caller before the
+        // method's completion does.
+        await Task.CompletedTask.ConfigureAwait(ConfigureAwaitOptions.ForceYielding);
         var results = new List<ChapterDownloadResult>();
         foreach (var ch in chapters)
         {
@@ -109,10 +112,8 @@ public sealed class DownloadService
                 var tmp = WorkDir();
                 try
                 {
-                    // Off the UI thread from here, so that each progress report reaches the caller
-                    // before the method's completion does.
-                    var details = await getDetails(ch.Id, ct).ConfigureAwait(false);
-                    var pages = await StoreChapterAsync(details, tmp, referer, ct).ConfigureAwait(false);
+                    var details = await getDetails(ch.Id, ct);
+                    var pages = await StoreChapterAsync(details, tmp, referer, ct);
                     WriteJson(Path.Combine(tmp, "meta.json"), new ChapterMeta { ChapterNumber = ch.ChapterNumber, VolumeNumber = ch.VolumeNumber, PageCount = pages });
                     Directory.CreateDirectory(SeriesDir(sourceId, mangaId));
                     Directory.Move(tmp, ChapterDir(sourceId, mangaId, ch.Id));
@@ -128,7 +129,7 @@ public sealed class DownloadService
                 }
             }
             results.Add(result);
-            progress?.Report(new(results.Count, chapters.Count, ch.Id, ch.ChapterNumber, result.Success));
+            progress?.Report(new(results.Count, chapters.Count, ch.Id, ch.ChapterNumber, result.Success && !result.Skipped));
         }
 
         if (title is not null && Directory.Exists(SeriesDir(sourceId, mangaId)))
@@ -400,6 +401,8 @@ public sealed class DownloadService
         units.AddRange(subfolders.Select(d => new ImportUnit(Path.GetFileName(d), Directory.EnumerateFiles(d).Where(IsImage).ToList())).Where(u => u.Files.Count > 0));
         var loose = files.Where(IsImage).ToList();
         if (loose.Count > 0) units.Add(new ImportUnit(looseName, loose));
+        // A book or archive whose name stem another chapter of the import has (x.cbz and x.zip) keeps its whole file name.
+        units = units.Select(u => units.Count(o => o.Id == u.Id) > 1 && u.Files is [var f] && !IsImage(f) ? u with { Id = Path.GetFileName(f) } : u).ToList();
         return units.OrderBy(u => NaturalKey(u.Id), StringComparer.OrdinalIgnoreCase).ToList();
     }
 

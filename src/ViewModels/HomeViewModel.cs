@@ -131,6 +131,7 @@ namespace Tanuki.ViewModels
         private void OnLanguageChanged()
         {
             LoadFolders();
+            UpdateFolderCounts();
             ComputeHeroProgress();
         }
 

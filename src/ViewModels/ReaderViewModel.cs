@@ -115,10 +115,11 @@ public sealed partial class ReaderViewModel : ViewModelBase
             // Not downloaded, or stored as nothing the reader can list (an audio track): from the source.
             else await OpenOnlineAsync(startPage, _loads.Token);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!_loads.Token.IsCancellationRequested)
         {
             ErrorText = ex.Message;
         }
+        catch (Exception) { }
         finally
         {
             IsLoading = false;
@@ -139,6 +140,8 @@ public sealed partial class ReaderViewModel : ViewModelBase
             if (chapter is not null) ChapterLabel = LabelFor(chapter.ChapterNumber);
         }
         catch { }
+        // Closed while loading: nothing is shown or played.
+        if (ct.IsCancellationRequested) return;
 
         if (!string.IsNullOrEmpty(details.AudioUrl))
         {
@@ -300,7 +303,7 @@ public sealed partial class ReaderViewModel : ViewModelBase
             // LibVLC must not be called back from its own event thread, so the jump runs apart.
             double seconds = e.Time / 1000.0, offset = SkipOffset, end = SkipOffset + SkipDuration;
             if (SkipDuration > 0 && seconds >= offset && seconds < end)
-                ThreadPool.QueueUserWorkItem(_ => player.Time = (long)(end * 1000));
+                ThreadPool.QueueUserWorkItem(_ => { lock (player) if (_player == player) player.Time = (long)(end * 1000); });
             FromPlayer(() => AudioPosition = seconds);
         };
         player.LengthChanged += (_, e) => FromPlayer(() => AudioLength = e.Length / 1000.0);
@@ -351,11 +354,13 @@ public sealed partial class ReaderViewModel : ViewModelBase
         var player = _player;
         _player = null;
         if (player is not null)
-            ThreadPool.QueueUserWorkItem(_ => { player.Stop(); player.Dispose(); });
+            ThreadPool.QueueUserWorkItem(_ => { lock (player) { player.Stop(); player.Dispose(); } });
         Pages.Clear();
         VisiblePages = [];
         (Sections, CurrentSection, IsImages, IsEpub, IsAudio, IsPlaying) = ([], null, false, false, false, false);
         PageIndex = 0;
+        // The video background stops with the reader.
+        WallpaperVideoPath = null;
     }
 }
 

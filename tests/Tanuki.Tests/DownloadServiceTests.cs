@@ -131,6 +131,12 @@ public class DownloadServiceTests
         var (single, one) = await _svc.ImportFilesAsync([pdf], NoProgress);
         Assert.Equal(1, one);
         Assert.Equal("ch3", _svc.GetCachedMangaInfo("local", single)!.Title);
+
+        // Two files with one name stem stay two chapters.
+        var zip = Zip(Path.Combine(dir, "ch1.zip"), ("1.png", Png(1)));
+        var (twin, two) = await _svc.ImportFilesAsync([cbz, zip], NoProgress);
+        Assert.Equal(2, two);
+        Assert.Equal(["ch1.cbz", "ch1.zip"], _svc.GetDownloadedChapters("local", twin).Order());
     }
 
     [Fact]

@@ -237,6 +237,21 @@ public class LibraryTests
         Drag(Named("FolderButton")[^1], Named("FolderButton")[0]);
         Assert.Same(folder, vm.FolderList[0]);
         vm.DeleteFolderCommand.Execute(folder);
+
+        // The default folder shows its name localized, with its count, until it is renamed.
+        FolderViewModel Shelf() => vm.FolderList.First(f => f.IsDefault);
+        IEnumerable<string?> Texts()
+        {
+            window.UpdateLayout();
+            return Named("FolderButton").Single(c => c.Tag == Shelf()).GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text);
+        }
+        Localizer.Instance.SetLanguage("fr");
+        Assert.Contains("Bibliothèque", Texts());
+        Assert.True(Shelf().MangaCount > 0);
+        Localizer.Instance.SetLanguage("en");
+        Shelf().Name = "Shelf";
+        Assert.Contains("Shelf", Texts());
+        Shelf().Name = FolderService.DefaultFolderName;
         window.Close();
     }
 }

@@ -122,6 +122,16 @@ public class ReaderTests
         _reader.CloseCommand.Execute(null);
         // Chapters read online are not recorded.
         Assert.Null(_history.GetLastRead("mangadex", manga.MangaId));
+
+        // Closed while it loads, the chapter isn't shown, and the next one opens on its own pages.
+        var opening = _reader.OpenChapterAsync("mangadex", manga.MangaId, chapter.Id, 0);
+        _reader.CloseCommand.Execute(null);
+        await opening;
+        Assert.Empty(_reader.Pages);
+        var (localId, localChapter) = await ImportPagesAsync(3);
+        await _reader.OpenChapterAsync("local", localId, localChapter, 0);
+        Assert.Equal(3, _reader.TotalPages);
+        _reader.CloseCommand.Execute(null);
     }
 
     [AvaloniaFact]
