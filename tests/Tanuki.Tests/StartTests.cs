@@ -50,6 +50,27 @@ public class StartTests
     }
 
     [AvaloniaFact]
+    public async Task Ctrl_R_resumes_the_last_read_series_and_Esc_closes_the_reader()
+    {
+        var services = App.BuildServices();
+        var page = Path.Combine(Directory.CreateTempSubdirectory("tanuki-start-").FullName, "Resume Me.png");
+        File.WriteAllBytes(page, TestSetup.Png);
+        var (id, _) = await services.GetRequiredService<DownloadService>().ImportFilesAsync([page], new Progress<double>());
+        services.GetRequiredService<HistoryService>().Record("local", id, "Resume Me", "Resume Me", "Chapter 1");
+        var window = App.CreateMainWindow(services);
+        window.Show();
+        var vm = (MainWindowViewModel)window.DataContext!;
+        await vm.Home.RefreshCommand.ExecuteAsync(null);
+
+        window.KeyPressQwerty(PhysicalKey.R, RawInputModifiers.Control);
+        await TestSetup.Until(() => vm.Reader.IsOpen && vm.Reader.TotalPages == 1);
+        Assert.Equal("Resume Me", vm.Reader.Title);
+        window.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.None);
+        Assert.False(vm.Reader.IsOpen);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public void Saved_wallpaper_and_icon_are_applied_at_start()
     {
         var png = Path.Combine(TestSetup.DataDir, "picked.png");
