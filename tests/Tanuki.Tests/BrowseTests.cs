@@ -1,3 +1,4 @@
+using Avalonia.Headless.XUnit;
 using Tanuki.Models;
 using Tanuki.Services;
 using Tanuki.Services.Extensions;
@@ -33,7 +34,7 @@ public class BrowseTests
 
     private static BrowseTile Tile(BrowseViewModel vm, string title) => vm.Featured!.Items.Single(t => t.Title == title);
 
-    [Fact]
+    [AvaloniaFact]
     public async Task Home_shows_featured_then_rows_and_view_more()
     {
         var vm = await MangaDexHome();
@@ -56,7 +57,7 @@ public class BrowseTests
         Assert.True(vm.IsHomeShown);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task View_more_pages_until_the_metadata_is_null()
     {
         var b = NewBrowse(new PagedSource());
@@ -70,7 +71,7 @@ public class BrowseTests
         Assert.Equal(["t0", "t1", "t2", "t3", "t4", "t5"], b.Vm.Results.Select(t => t.MangaId));
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task Search_by_title_and_by_tag()
     {
         var vm = await MangaDexHome();
@@ -85,7 +86,7 @@ public class BrowseTests
         Assert.Equal("Daidokoro Samurai", Assert.Single(vm.Results).Title);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task Empty_search_asks_nothing_and_no_match_says_so()
     {
         var vm = await MangaDexHome();
@@ -100,7 +101,7 @@ public class BrowseTests
         Assert.Equal("No results", vm.StatusText);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task A_failing_source_call_shows_its_error()
     {
         var vm = await MangaDexHome();
@@ -111,7 +112,7 @@ public class BrowseTests
         Assert.Empty(vm.Chapters);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task Refresh_drops_an_uninstalled_source()
     {
         var b = NewBrowse();
@@ -124,7 +125,7 @@ public class BrowseTests
         Assert.Null(b.Vm.Featured);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task Open_a_title_and_read_a_chapter()
     {
         var vm = await MangaDexHome();
@@ -145,7 +146,7 @@ public class BrowseTests
         Assert.True(vm.IsHomeShown);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task Enqueue_chosen_chapters_then_the_rest()
     {
         var b = NewBrowse();

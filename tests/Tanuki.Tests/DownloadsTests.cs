@@ -48,7 +48,7 @@ public class DownloadsTests
         downloads.RemoveManga("mangadex", fox);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task Downloaded_chapter_opens_the_reader()
     {
         var downloads = new DownloadService(WebStandIn.CreateClient());

@@ -26,7 +26,7 @@ public class SettingsTests
         finally { vm.SelectedLanguage = vm.Languages.Single(l => l.Code == "en"); }
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void Missing_download_folder_gives_a_message()
     {
         var vm = NewSettings();
@@ -41,7 +41,7 @@ public class SettingsTests
         finally { if (existed) Directory.Move(aside, vm.DownloadPath); }
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void Clear_history_removes_the_file()
     {
         new HistoryService().Record("local", "settings-h", "c1", "Kept?", "Ch. 1", 0, 3);
@@ -53,7 +53,7 @@ public class SettingsTests
         Assert.Equal("No history to clear", vm.StatusMessage);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task Clean_up_removes_a_duplicate_chapter()
     {
         var downloads = new DownloadService(WebStandIn.CreateClient());
@@ -79,7 +79,7 @@ public class SettingsTests
         downloads.RemoveManga("local", mangaId);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task Plus_features_are_refused_without_Plus()
     {
         var vm = NewSettings();
@@ -113,7 +113,7 @@ public class SettingsTests
         Assert.Empty(new AppSettingsService().Current.ThemeColors);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task Licence_stand_in_refuses_a_key_and_the_reader_stays_Free()
     {
         // EntitlementService reads plus.config.json once, in its constructor.
