@@ -248,7 +248,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         return ext is ".png" or ".jpg" or ".gif" or ".bmp" or ".ico" or ".jpeg" or ".webp";
     }
 
-    private static bool IsVideoFile(string path)
+    internal static bool IsVideoFile(string path)
     {
         var ext = Path.GetExtension(path).ToLowerInvariant();
         return ext is ".mp4" or ".webm" or ".mkv" or ".avi" or ".mov";

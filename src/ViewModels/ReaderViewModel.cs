@@ -173,7 +173,7 @@ public sealed partial class ReaderViewModel : ViewModelBase
         WallpaperImage = null;
         WallpaperVideoPath = null;
         if (string.IsNullOrEmpty(path) || !File.Exists(path)) return;
-        if (Path.GetExtension(path).ToLowerInvariant() is ".mp4" or ".webm" or ".mkv" or ".avi" or ".mov")
+        if (MainWindowViewModel.IsVideoFile(path))
             WallpaperVideoPath = path;
         else
             try { WallpaperImage = new Bitmap(path); } catch { }

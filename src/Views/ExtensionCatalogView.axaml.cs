@@ -254,7 +254,7 @@ public partial class ExtensionCatalogView : UserControl
     }
 
     /// <summary>Back-ease overshoot curve: 0→1 with peak ~1.1.</summary>
-    private static double EaseOutBack(double t)
+    internal static double EaseOutBack(double t)
     {
         const double c1 = 1.70158;
         const double c3 = c1 + 1;

@@ -649,13 +649,8 @@ public partial class HomeView : UserControl
         return string.Create(CultureInfo.InvariantCulture, $"0 0 {blur:0.#} {spread:0.#} #{alpha:X2}{c.R:X2}{c.G:X2}{c.B:X2}");
     }
 
-    // Back-ease overshoot curve: 0 to 1 with a peak of about 1.1.
-    private static double EaseOutBack(double t)
-    {
-        const double c1 = 1.70158;
-        const double c3 = c1 + 1;
-        return 1 + c3 * System.Math.Pow(t - 1, 3) + c1 * System.Math.Pow(t - 1, 2);
-    }
+    // The back-ease overshoot curve the extension rows slide with.
+    private static double EaseOutBack(double t) => ExtensionCatalogView.EaseOutBack(t);
 
     // Report the cards in view (150 x 295 slots, 22 px side margins) so the view model loads the
     // covers near them and releases the far ones.

@@ -1,5 +1,4 @@
 using Avalonia.Headless.XUnit;
-using SkiaSharp;
 using Tanuki.Services;
 using Tanuki.Services.Sources;
 using Tanuki.ViewModels;
@@ -9,14 +8,6 @@ namespace Tanuki.Tests;
 
 public class DownloadsTests
 {
-    /// <summary>A small page image.</summary>
-    internal static byte[] Png()
-    {
-        using var bmp = new SKBitmap(8, 12);
-        bmp.Erase(SKColors.Teal);
-        return bmp.Encode(SKEncodedImageFormat.Png, 100).ToArray();
-    }
-
     // On the dispatcher thread, as in the app: the queue reports progress there.
     [AvaloniaFact]
     public async Task Queued_job_shows_and_its_progress_moves()
@@ -53,7 +44,7 @@ public class DownloadsTests
     {
         var downloads = new DownloadService(WebStandIn.CreateClient());
         var page = Path.Combine(Directory.CreateTempSubdirectory("tanuki-dl-").FullName, "001.png");
-        File.WriteAllBytes(page, Png());
+        File.WriteAllBytes(page, TestSetup.Png);
         var (mangaId, _) = await downloads.ImportFilesAsync([page], new Progress<double>());
 
         var vm = new DownloadsViewModel(downloads, new DownloadQueueService(downloads, new SourceManager()));

@@ -61,7 +61,7 @@ public class SettingsTests
         await downloads.CleanupDuplicateChaptersAsync();
         var dir = Directory.CreateTempSubdirectory("tanuki-dup-").FullName;
         var page = Path.Combine(dir, "001.png");
-        File.WriteAllBytes(page, DownloadsTests.Png());
+        File.WriteAllBytes(page, TestSetup.Png);
         var (mangaId, _) = await downloads.ImportFilesAsync([page], new Progress<double>());
         await downloads.AppendChaptersFromFolderAsync("local", mangaId, dir, new Progress<double>());
         var chapters = downloads.GetDownloadedChapters("local", mangaId);
