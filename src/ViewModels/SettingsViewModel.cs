@@ -23,6 +23,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
     private readonly SourceManager _sourceManager;
     private readonly AppSettingsService _appSettings;
     private readonly EntitlementService _entitlement;
+    private readonly HistoryService _history;
 
     [ObservableProperty] private string _downloadPath;
     [ObservableProperty] private string _statusMessage = "";
@@ -48,8 +49,9 @@ public sealed partial class SettingsViewModel : ViewModelBase
     public ObservableCollection<ThemeColorItem> ThemeColors { get; } = new();
 
     public SettingsViewModel(DownloadService downloadService, SourceManager sourceManager,
-        AppSettingsService appSettings, EntitlementService entitlement)
+        AppSettingsService appSettings, EntitlementService entitlement, HistoryService history)
     {
+        _history = history;
         _downloadService = downloadService;
         _sourceManager = sourceManager;
         _appSettings = appSettings;
@@ -315,12 +317,11 @@ public sealed partial class SettingsViewModel : ViewModelBase
     [RelayCommand]
     private void ClearHistory()
     {
-        var historyFile = Path.Combine(AppPaths.DataRoot, "history.json");
         try
         {
-            if (File.Exists(historyFile))
+            if (_history.Entries.Count > 0)
             {
-                File.Delete(historyFile);
+                _history.ClearAll();
                 StatusMessage = "History cleared";
             }
             else

@@ -7,9 +7,9 @@ namespace Tanuki.Tests;
 
 public class SettingsTests
 {
-    private static SettingsViewModel NewSettings(EntitlementService? entitlement = null) =>
+    private static SettingsViewModel NewSettings(EntitlementService? entitlement = null, HistoryService? history = null) =>
         new(new DownloadService(WebStandIn.CreateClient()), new SourceManager(), new AppSettingsService(),
-            entitlement ?? new EntitlementService(WebStandIn.CreateClient()));
+            entitlement ?? new EntitlementService(WebStandIn.CreateClient()), history ?? new HistoryService());
 
     // The language and theme reach the live UI (Tr bindings, Application resources): on its thread.
     [AvaloniaFact]
@@ -44,10 +44,12 @@ public class SettingsTests
     [AvaloniaFact]
     public void Clear_history_removes_the_file()
     {
-        new HistoryService().Record("local", "settings-h", "c1", "Kept?", "Ch. 1", 0, 3);
-        var vm = NewSettings();
+        var history = new HistoryService();
+        history.Record("local", "settings-h", "c1", "Kept?", "Ch. 1", 0, 3);
+        var vm = NewSettings(history: history);
         vm.ClearHistoryCommand.Execute(null);
         Assert.Equal("History cleared", vm.StatusMessage);
+        Assert.Empty(history.Entries);
         Assert.Empty(new HistoryService().Entries);
         vm.ClearHistoryCommand.Execute(null);
         Assert.Equal("No history to clear", vm.StatusMessage);
@@ -70,7 +72,7 @@ public class SettingsTests
         downloads.SaveChapterMeta("local", mangaId, chapters[1], 1, null, 1);
         downloads.SaveChapterMeta("local", mangaId, chapters[0], 1, null, 1);
 
-        var vm = new SettingsViewModel(downloads, new SourceManager(), new AppSettingsService(), new EntitlementService(WebStandIn.CreateClient()));
+        var vm = new SettingsViewModel(downloads, new SourceManager(), new AppSettingsService(), new EntitlementService(WebStandIn.CreateClient()), new HistoryService());
         await vm.CleanUpDuplicatesCommand.ExecuteAsync(null);
         Assert.Equal("Removed 1 duplicate chapter folder(s).", vm.StatusMessage);
         Assert.Single(downloads.GetDownloadedChapters("local", mangaId));
