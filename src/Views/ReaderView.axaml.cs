@@ -55,8 +55,18 @@ public partial class ReaderView : UserControl
 
     private void OnKeyDown(object? sender, KeyEventArgs e)
     {
-        if (_vm is null || !_vm.IsOpen || _vm.IsStrip || _vm.IsAudio) return;
-        // Space and the page keys scroll an EPUB section; the arrows turn sections.
+        if (_vm is null || !_vm.IsOpen || _vm.IsAudio) return;
+        // The focus is on this view, not on the scroll views: Space and the page keys scroll the
+        // strip or an EPUB section here; the left and right arrows turn sections.
+        var scroll = _vm.IsStrip ? Strip : _vm.IsEpub ? Book : null;
+        if (scroll is not null && e.Key is Key.PageDown or Key.Space or Key.Down or Key.PageUp or Key.Up)
+        {
+            Action step = e.Key switch { Key.PageUp => scroll.PageUp, Key.Up => scroll.LineUp, Key.Down => scroll.LineDown, _ => scroll.PageDown };
+            step();
+            e.Handled = true;
+            return;
+        }
+        if (_vm.IsStrip) return;
         var paged = _vm.IsPaged;
         if (e.Key is Key.Right || paged && e.Key is Key.PageDown or Key.Space or Key.Down)
             _vm.NextPageCommand.Execute(null);

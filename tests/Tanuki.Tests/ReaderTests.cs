@@ -61,6 +61,12 @@ public class ReaderTests
             await TestSetup.Until(() => _reader.Pages.All(p => p.Image is not null));
             if (mode == ReadingMode.LongStrip)
             {
+                // The focus is on the view: Up scrolls the strip a line.
+                var strip = view.FindControl<ScrollViewer>("Strip")!;
+                await TestSetup.Until(() => view.IsFocused && strip.Offset.Y > 0);
+                var offset = strip.Offset.Y;
+                window.KeyPressQwerty(PhysicalKey.ArrowUp, RawInputModifiers.None);
+                Assert.True(strip.Offset.Y < offset);
                 view.DataContext = null;
                 _reader.NextPageCommand.Execute(null);
                 _reader.ScrollOffset = 123;
