@@ -207,6 +207,7 @@ public sealed partial class BrowseViewModel : ViewModelBase
         var referer = _detailSource.Info.WebsiteBaseUrl?.TrimEnd('/') + "/";
         _queue.Enqueue(_detailSource.Info.Id, Detail.MangaId, Detail.Title, Detail.Image ?? "", referer, pending);
         foreach (var row in Chapters) row.IsSelected = false;
+        StatusText = "";
         UpdateJobText();
         DownloadsChanged?.Invoke();
         NavigateHomeRequested?.Invoke();
