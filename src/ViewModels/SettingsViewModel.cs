@@ -51,11 +51,11 @@ public sealed partial class SettingsViewModel : ViewModelBase
     public SettingsViewModel(DownloadService downloadService, SourceManager sourceManager,
         AppSettingsService appSettings, EntitlementService entitlement, HistoryService history)
     {
-        _history = history;
         _downloadService = downloadService;
         _sourceManager = sourceManager;
         _appSettings = appSettings;
         _entitlement = entitlement;
+        _history = history;
         // Sign-out and any background entitlement change reach the screen only through this
         // handler. SignOutPlusAsync does not call UpdatePlusState itself.
         _entitlement.Changed += OnEntitlementChanged;
@@ -317,20 +317,14 @@ public sealed partial class SettingsViewModel : ViewModelBase
     [RelayCommand]
     private void ClearHistory()
     {
-        try
+        // ClearAll saves the empty list itself and keeps its own errors.
+        if (_history.Entries.Count > 0)
         {
-            if (_history.Entries.Count > 0)
-            {
-                _history.ClearAll();
-                StatusMessage = "History cleared";
-            }
-            else
-                StatusMessage = "No history to clear";
+            _history.ClearAll();
+            StatusMessage = "History cleared";
         }
-        catch (Exception ex)
-        {
-            StatusMessage = $"Error: {ex.Message}";
-        }
+        else
+            StatusMessage = "No history to clear";
     }
 
     [RelayCommand]

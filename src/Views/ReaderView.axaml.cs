@@ -56,8 +56,8 @@ public partial class ReaderView : UserControl
     private void OnKeyDown(object? sender, KeyEventArgs e)
     {
         if (_vm is null || !_vm.IsOpen || _vm.IsAudio) return;
-        // The focus is on this view, not on the scroll views: Space and the page keys scroll the
-        // strip or an EPUB section here; the left and right arrows turn sections.
+        // The focus is on this view, not on the scroll views: Space, the page keys and Up/Down scroll
+        // the strip or an EPUB section here; Left and Right turn paged pages and sections.
         var scroll = _vm.IsStrip ? Strip : _vm.IsEpub ? Book : null;
         if (scroll is not null && e.Key is Key.PageDown or Key.Space or Key.Down or Key.PageUp or Key.Up)
         {
