@@ -7,6 +7,7 @@ public sealed class AppSettingsService
 {
     private readonly string _filePath;
     private AppSettings _settings = new();
+    private bool _unreadable;
 
     public AppSettings Current => _settings;
     public event Action? SettingsChanged;
@@ -224,10 +225,17 @@ public sealed class AppSettingsService
             if (File.Exists(_filePath))
             {
                 var json = File.ReadAllText(_filePath);
-                // A JSON "null" document yields defaults; a malformed or unreadable file resets to
-                // defaults in the catch.
+                // A JSON "null" document yields defaults; a malformed file resets to defaults in
+                // the catch.
                 _settings = JsonSerializer.Deserialize<AppSettings>(json) ?? new AppSettings();
             }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            // A file that could not be read (locked, no access) still holds the real settings:
+            // this run uses defaults, and neither re-homes the stored files nor saves over it.
+            _unreadable = true;
+            return;
         }
         catch
         {
@@ -270,10 +278,12 @@ public sealed class AppSettingsService
     }
 
     /// <summary>
-    /// Write failures are dropped; the in-memory settings stay changed.
+    /// Write failures are dropped; the in-memory settings stay changed. Nothing is written when the
+    /// file could not be read at load.
     /// </summary>
     private void Save()
     {
+        if (_unreadable) return;
         try
         {
             var json = JsonSerializer.Serialize(_settings, new JsonSerializerOptions { WriteIndented = true });

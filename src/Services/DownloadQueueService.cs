@@ -66,6 +66,8 @@ public sealed class DownloadQueueService
             Chapters = pending,
             Total = pending.Count
         });
+        // Jobs left from the last session join before Persist, so the file keeps them.
+        Restore();
         Persist();
         Changed?.Invoke();
         if (!_pumping) _ = PumpAsync();

@@ -162,6 +162,9 @@ public sealed class EpubParser
             // the upper-case names.
             if (parentTag is "LI" or "H1" or "H2" or "H3" or "H4" or "H5" or "H6" or "P" or "BLOCKQUOTE")
                 continue;
+            // A div that wraps blocks is left to them, so their text is not added twice.
+            if (el.TagName == "DIV" && el.QuerySelector(blockSelector) != null)
+                continue;
 
             var tag = el.TagName;
             // li, p and div all become Body.

@@ -200,6 +200,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         ActiveTab = 5;
     }
 
+    // The bitmap a refresh replaces is disposed, so its native image memory is released.
+    partial void OnWallpaperImageChanged(Bitmap? oldValue, Bitmap? newValue) => oldValue?.Dispose();
+
     private void RefreshCustomAssets()
     {
         var wallpaper = _appSettings.Current.WallpaperPath;

@@ -161,6 +161,11 @@ public sealed partial class SettingsViewModel : ViewModelBase
         StatusMessage = "Theme reset to defaults";
     }
 
+    // A replaced preview is disposed, so its native image memory is released.
+    partial void OnWallpaperPreviewChanged(Bitmap? oldValue, Bitmap? newValue) => oldValue?.Dispose();
+    partial void OnAppIconPreviewChanged(Bitmap? oldValue, Bitmap? newValue) => oldValue?.Dispose();
+    partial void OnReaderWallpaperPreviewChanged(Bitmap? oldValue, Bitmap? newValue) => oldValue?.Dispose();
+
     private void LoadPreviews()
     {
         var settings = _appSettings.Current;

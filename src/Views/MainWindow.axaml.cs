@@ -110,8 +110,8 @@ public partial class MainWindow : Window
         Icon = null;
 
         // Keep the old handles so they can be released after the replacement is on the window. If
-        // Apply throws, both fields become zero, so the Closed handler has nothing left to destroy
-        // for this attempt.
+        // Apply throws, the old icons stay on the window and in the fields, for the Closed handler
+        // to destroy.
         var previousSmall = _smallIcon;
         var previousBig = _bigIcon;
         try
@@ -128,7 +128,7 @@ public partial class MainWindow : Window
         }
         catch
         {
-            _smallIcon = _bigIcon = IntPtr.Zero;
+            return;
         }
 
         // Only once the new icons are on the window: destroying an HICON that

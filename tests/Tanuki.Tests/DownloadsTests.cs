@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Avalonia.Headless.XUnit;
 using Tanuki.Services;
 using Tanuki.Services.Sources;
@@ -35,6 +36,28 @@ public class DownloadsTests
         Assert.Contains("The Fox Shrine Detective: DOWNLOADING 0/1", seen);
         // A finished job shows on disk.
         Assert.Contains(vm.Series, s => s.Title == "Daidokoro Samurai" && s.Chapters.Count == 2);
+        downloads.RemoveManga("mangadex", samurai);
+        downloads.RemoveManga("mangadex", fox);
+    }
+
+    [AvaloniaFact]
+    public async Task A_download_queued_before_restore_keeps_the_jobs_left_from_the_last_session()
+    {
+        var http = WebStandIn.CreateClient();
+        var downloads = new DownloadService(http);
+        var sources = new SourceManager();
+        var mangadex = new MangaDexSource(http);
+        sources.Register(mangadex);
+        const string samurai = "4e91688e-5d31-4a6f-be58-9965c5ebb1ab", fox = "d5d8e73d-eb8e-4be7-b7ff-06e17fd408f3";
+        var queueFile = Path.Combine(TestSetup.DataDir, "download_queue.json");
+        File.WriteAllText(queueFile, JsonSerializer.Serialize(new[] { new { SourceId = "mangadex", MangaId = fox,
+            Title = "The Fox Shrine Detective", CoverUrl = "", Referer = "", Chapters = (await mangadex.GetChaptersAsync(fox)).Take(1).ToList() } }));
+
+        var queue = new DownloadQueueService(downloads, sources);
+        queue.Enqueue("mangadex", samurai, "Daidokoro Samurai", "", "", (await mangadex.GetChaptersAsync(samurai)).Take(1).ToList());
+        Assert.Contains(fox, File.ReadAllText(queueFile));
+        await TestSetup.Until(() => queue.Jobs.Count == 0);
+        Assert.Single(downloads.GetDownloadedChapters("mangadex", fox));
         downloads.RemoveManga("mangadex", samurai);
         downloads.RemoveManga("mangadex", fox);
     }

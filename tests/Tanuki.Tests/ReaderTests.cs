@@ -175,7 +175,7 @@ public class ReaderTests
             string.Concat(ids.Select(i => $"<item id=\"s{i}\" href=\"s{i}.xhtml\" media-type=\"application/xhtml+xml\"/>")) +
             "</manifest><spine>" + string.Concat(ids.Select(i => $"<itemref idref=\"s{i}\"/>")) + "</spine></package>");
         foreach (var i in ids)
-            Add($"OPS/s{i}.xhtml", $"<html><body><h1>Part {i}</h1><h3>Scene</h3><blockquote>A quote.</blockquote><p>Text {i}.</p></body></html>");
+            Add($"OPS/s{i}.xhtml", $"<html><body><h1>Part {i}</h1><h3>Scene</h3><blockquote>A quote.</blockquote><div><p>Text {i}.</p></div></body></html>");
     }
 
     [AvaloniaFact]

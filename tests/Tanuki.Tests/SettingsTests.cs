@@ -55,6 +55,23 @@ public class SettingsTests
         Assert.Equal("No history to clear", vm.StatusMessage);
     }
 
+    [Fact]
+    public void A_settings_file_that_cannot_be_read_keeps_its_settings_and_stored_files()
+    {
+        var png = Path.Combine(TestSetup.DataDir, "kept.png");
+        File.WriteAllBytes(png, TestSetup.Png);
+        var settings = new AppSettingsService();
+        settings.SetWallpaper(png);
+        var stored = settings.Current.WallpaperPath!;
+        AppSettingsService unread;
+        using (File.Open(Path.Combine(AppPaths.DataRoot, "settings.json"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            unread = new AppSettingsService();
+        unread.SetSelectedFolderId(null);
+        Assert.True(File.Exists(stored));
+        Assert.Equal(stored, new AppSettingsService().Current.WallpaperPath);
+        settings.SetWallpaper("");
+    }
+
     [AvaloniaFact]
     public async Task Clean_up_removes_a_duplicate_chapter()
     {

@@ -75,6 +75,13 @@ public class SourceTests
     }
 
     [Fact]
+    public async Task Audiobook_tracks_of_one_name_in_two_folders_stay_two_chapters()
+    {
+        var chapters = await Create("archive-audiobooks").GetChaptersAsync("stand_audio_winter_tales");
+        Assert.Equal(new[] { "disc2/winter_tales_1.mp3", "winter_tales_1.m4a", "winter_tales_2.ogg" }, chapters.Select(c => c.Id));
+    }
+
+    [Fact]
     public void The_stand_in_setting_rewrites_every_host()
     {
         Assert.Equal(WebStandIn.Base + "/api.mangadex.org/manga?limit=1", WebStandIn.Rewrite("https://api.mangadex.org/manga?limit=1"));

@@ -137,8 +137,9 @@ public sealed class ArchiveAudiobooksSource : IMangaSource
                 }
 
                 // For example, "part01.mp3" and "part01.ogg" both map to "part01", so the mp3
-                // replaces the ogg whichever comes first.
-                string logicalKey = Path.GetFileNameWithoutExtension(fileName);
+                // replaces the ogg whichever comes first. The folder stays in the key, so
+                // "disc1/part01.mp3" and "disc2/part01.mp3" are two tracks.
+                string logicalKey = Path.ChangeExtension(fileName, null);
                 if (entries.TryGetValue(logicalKey, out var existing))
                 {
                     if (priority < existing.Priority)
@@ -328,9 +329,10 @@ public sealed class ArchiveAudiobooksSource : IMangaSource
         using var response = await _http.GetAsync(url, cts.Token);
         response.EnsureSuccessStatusCode();
         var stream = await response.Content.ReadAsStreamAsync(cts.Token);
+        using var doc = await JsonDocument.ParseAsync(stream, cancellationToken: cts.Token);
         // Clone detaches the root from the document's buffers, so the element stays valid after
         // this method returns.
-        return (await JsonDocument.ParseAsync(stream, cancellationToken: cts.Token)).RootElement.Clone();
+        return doc.RootElement.Clone();
     }
 
     private static List<PartialSourceManga> ParseSearchDocs(JsonElement response)

@@ -482,7 +482,7 @@ public sealed class ArchiveComicsSource : IMangaSource
         using var response = await _http.GetAsync(url, cts.Token);
         response.EnsureSuccessStatusCode();
         var stream = await response.Content.ReadAsStreamAsync(cts.Token);
-        var doc = await JsonDocument.ParseAsync(stream, cancellationToken: cts.Token);
+        using var doc = await JsonDocument.ParseAsync(stream, cancellationToken: cts.Token);
         // Clone gives an element that does not depend on the JsonDocument, so it can be returned
         // and used after this method.
         return doc.RootElement.Clone();

@@ -375,7 +375,7 @@ public sealed class ArchiveScannedMagazinesSource : IMangaSource
         using var response = await _http.GetAsync(url, cts.Token);
         response.EnsureSuccessStatusCode();
         var stream = await response.Content.ReadAsStreamAsync(cts.Token);
-        var doc = await JsonDocument.ParseAsync(stream, cancellationToken: cts.Token);
+        using var doc = await JsonDocument.ParseAsync(stream, cancellationToken: cts.Token);
         // Clone detaches the returned element from the JsonDocument, so callers can keep using it
         // after this method returns.
         return doc.RootElement.Clone();

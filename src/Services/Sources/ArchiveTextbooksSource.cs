@@ -106,24 +106,23 @@ public sealed class ArchiveTextbooksSource : IMangaSource
         var metadata = await ArchiveMetadataCache.GetAsync(_http, mangaId);
         var chapters = new List<Chapter>();
 
-        // Without a files property the empty list is returned here, before the web fallback below
-        // is added.
-        if (!metadata.TryGetProperty("files", out var files))
-            return chapters;
-
         var epubNames = new List<string>();
         var pdfNames = new List<string>();
 
-        foreach (var file in files.EnumerateArray())
+        // Without a files property no names are collected, and the web fallback below is added.
+        if (metadata.TryGetProperty("files", out var files))
         {
-            var name = file.TryGetProperty("name", out var n) ? n.GetString() : null;
-            if (string.IsNullOrEmpty(name))
-                continue;
+            foreach (var file in files.EnumerateArray())
+            {
+                var name = file.TryGetProperty("name", out var n) ? n.GetString() : null;
+                if (string.IsNullOrEmpty(name))
+                    continue;
 
-            if (name.EndsWith(".epub", StringComparison.OrdinalIgnoreCase))
-                epubNames.Add(name);
-            else if (name.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase))
-                pdfNames.Add(name);
+                if (name.EndsWith(".epub", StringComparison.OrdinalIgnoreCase))
+                    epubNames.Add(name);
+                else if (name.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase))
+                    pdfNames.Add(name);
+            }
         }
 
         // EPUB and PDF names go in as separate lists. The order returned here sets ChapterNumber
@@ -261,7 +260,7 @@ public sealed class ArchiveTextbooksSource : IMangaSource
         using var response = await _http.GetAsync(url, cts.Token);
         response.EnsureSuccessStatusCode();
         using var stream = await response.Content.ReadAsStreamAsync(cts.Token);
-        var doc = await JsonDocument.ParseAsync(stream, cancellationToken: cts.Token);
+        using var doc = await JsonDocument.ParseAsync(stream, cancellationToken: cts.Token);
         // Clone copies the root out of the JsonDocument, so callers can keep the element and read
         // it after this method returns.
         return doc.RootElement.Clone();

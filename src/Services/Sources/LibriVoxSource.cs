@@ -211,7 +211,7 @@ public sealed class LibriVoxSource(HttpClient http) : IMangaSource
         using var response = await http.GetAsync(BaseUrl + path);
         response.EnsureSuccessStatusCode();
         var stream = await response.Content.ReadAsStreamAsync();
-        var doc = await JsonDocument.ParseAsync(stream);
+        using var doc = await JsonDocument.ParseAsync(stream);
         // Clone makes the returned element independent of the JsonDocument parsed here, so callers
         // can keep it after this method returns.
         return doc.RootElement.Clone();

@@ -284,7 +284,7 @@ public sealed class MangaDexSource : IMangaSource
         using var response = await _http.GetAsync(url);
         // A non-success status throws here, before any body is parsed.
         response.EnsureSuccessStatusCode();
-        var doc = await JsonDocument.ParseAsync(await response.Content.ReadAsStreamAsync());
+        using var doc = await JsonDocument.ParseAsync(await response.Content.ReadAsStreamAsync());
         // Clone copies the root out of the JsonDocument, so the returned element can be read after
         // this method has returned.
         return doc.RootElement.Clone();

@@ -358,7 +358,7 @@ public sealed class ManhwaSource : IMangaSource
         // A non-success status throws here before any body is parsed.
         response.EnsureSuccessStatusCode();
         var stream = await response.Content.ReadAsStreamAsync();
-        var doc = await JsonDocument.ParseAsync(stream);
+        using var doc = await JsonDocument.ParseAsync(stream);
         // Clone makes the returned element independent of the JsonDocument's lifetime, so callers
         // can keep reading it after this method returns.
         return doc.RootElement.Clone();

@@ -320,7 +320,7 @@ public sealed class ToonComicsSource : IMangaSource
     {
         using var response = await _http.GetAsync(url);
         response.EnsureSuccessStatusCode();
-        var doc = await JsonDocument.ParseAsync(await response.Content.ReadAsStreamAsync());
+        using var doc = await JsonDocument.ParseAsync(await response.Content.ReadAsStreamAsync());
         // Clone copies the root out of the JsonDocument, so the returned element does not depend
         // on that document staying alive.
         return doc.RootElement.Clone();
