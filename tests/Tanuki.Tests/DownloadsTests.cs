@@ -9,24 +9,31 @@ namespace Tanuki.Tests;
 
 public class DownloadsTests
 {
-    // On the dispatcher thread, as in the app: the queue reports progress there.
-    [AvaloniaFact]
-    public async Task Queued_job_shows_and_its_progress_moves()
+    private const string Samurai = "4e91688e-5d31-4a6f-be58-9965c5ebb1ab", Fox = "d5d8e73d-eb8e-4be7-b7ff-06e17fd408f3";
+
+    /// <summary>A queue over MangaDex, as the app registers it.</summary>
+    private static (DownloadService, MangaDexSource, DownloadQueueService) NewQueue()
     {
         var http = WebStandIn.CreateClient();
         var downloads = new DownloadService(http);
         var sources = new SourceManager();
         var mangadex = new MangaDexSource(http);
         sources.Register(mangadex);
-        var queue = new DownloadQueueService(downloads, sources);
+        return (downloads, mangadex, new DownloadQueueService(downloads, sources));
+    }
+
+    // On the dispatcher thread, as in the app: the queue reports progress there.
+    [AvaloniaFact]
+    public async Task Queued_job_shows_and_its_progress_moves()
+    {
+        var (downloads, mangadex, queue) = NewQueue();
         var vm = new DownloadsViewModel(downloads, queue);
         var seen = new List<string>();
         queue.Changed += () => seen.AddRange(vm.Queue.Select(q => $"{q.Title}: {q.Status}"));
 
-        const string samurai = "4e91688e-5d31-4a6f-be58-9965c5ebb1ab", fox = "d5d8e73d-eb8e-4be7-b7ff-06e17fd408f3";
-        var (two, one) = ((await mangadex.GetChaptersAsync(samurai)).Take(2).ToList(), (await mangadex.GetChaptersAsync(fox)).Take(1).ToList());
-        queue.Enqueue("mangadex", samurai, "Daidokoro Samurai", "", "", two);
-        queue.Enqueue("mangadex", fox, "The Fox Shrine Detective", "", "", one);
+        var (two, one) = ((await mangadex.GetChaptersAsync(Samurai)).Take(2).ToList(), (await mangadex.GetChaptersAsync(Fox)).Take(1).ToList());
+        queue.Enqueue("mangadex", Samurai, "Daidokoro Samurai", "", "", two);
+        queue.Enqueue("mangadex", Fox, "The Fox Shrine Detective", "", "", one);
         Assert.Equal(new[] { "Daidokoro Samurai: DOWNLOADING 0/2", "The Fox Shrine Detective: QUEUED #1" },
             vm.Queue.Select(q => $"{q.Title}: {q.Status}"));
 
@@ -36,30 +43,24 @@ public class DownloadsTests
         Assert.Contains("The Fox Shrine Detective: DOWNLOADING 0/1", seen);
         // A finished job shows on disk.
         Assert.Contains(vm.Series, s => s.Title == "Daidokoro Samurai" && s.Chapters.Count == 2);
-        downloads.RemoveManga("mangadex", samurai);
-        downloads.RemoveManga("mangadex", fox);
+        downloads.RemoveManga("mangadex", Samurai);
+        downloads.RemoveManga("mangadex", Fox);
     }
 
     [AvaloniaFact]
     public async Task A_download_queued_before_restore_keeps_the_jobs_left_from_the_last_session()
     {
-        var http = WebStandIn.CreateClient();
-        var downloads = new DownloadService(http);
-        var sources = new SourceManager();
-        var mangadex = new MangaDexSource(http);
-        sources.Register(mangadex);
-        const string samurai = "4e91688e-5d31-4a6f-be58-9965c5ebb1ab", fox = "d5d8e73d-eb8e-4be7-b7ff-06e17fd408f3";
+        var (downloads, mangadex, queue) = NewQueue();
         var queueFile = Path.Combine(TestSetup.DataDir, "download_queue.json");
-        File.WriteAllText(queueFile, JsonSerializer.Serialize(new[] { new { SourceId = "mangadex", MangaId = fox,
-            Title = "The Fox Shrine Detective", CoverUrl = "", Referer = "", Chapters = (await mangadex.GetChaptersAsync(fox)).Take(1).ToList() } }));
+        File.WriteAllText(queueFile, JsonSerializer.Serialize(new[] { new { SourceId = "mangadex", MangaId = Fox,
+            Title = "The Fox Shrine Detective", CoverUrl = "", Referer = "", Chapters = (await mangadex.GetChaptersAsync(Fox)).Take(1).ToList() } }));
 
-        var queue = new DownloadQueueService(downloads, sources);
-        queue.Enqueue("mangadex", samurai, "Daidokoro Samurai", "", "", (await mangadex.GetChaptersAsync(samurai)).Take(1).ToList());
-        Assert.Contains(fox, File.ReadAllText(queueFile));
+        queue.Enqueue("mangadex", Samurai, "Daidokoro Samurai", "", "", (await mangadex.GetChaptersAsync(Samurai)).Take(1).ToList());
+        Assert.Contains(Fox, File.ReadAllText(queueFile));
         await TestSetup.Until(() => queue.Jobs.Count == 0);
-        Assert.Single(downloads.GetDownloadedChapters("mangadex", fox));
-        downloads.RemoveManga("mangadex", samurai);
-        downloads.RemoveManga("mangadex", fox);
+        Assert.Single(downloads.GetDownloadedChapters("mangadex", Fox));
+        downloads.RemoveManga("mangadex", Samurai);
+        downloads.RemoveManga("mangadex", Fox);
     }
 
     [AvaloniaFact]
