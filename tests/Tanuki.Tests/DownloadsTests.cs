@@ -51,6 +51,7 @@ public class DownloadsTests
     public async Task A_download_queued_before_restore_keeps_the_jobs_left_from_the_last_session()
     {
         var (downloads, mangadex, queue) = NewQueue();
+        downloads.RemoveManga("mangadex", Fox); // The Browse tests leave its chapters on disk.
         var queueFile = Path.Combine(TestSetup.DataDir, "download_queue.json");
         File.WriteAllText(queueFile, JsonSerializer.Serialize(new[] { new { SourceId = "mangadex", MangaId = Fox,
             Title = "The Fox Shrine Detective", CoverUrl = "", Referer = "", Chapters = (await mangadex.GetChaptersAsync(Fox)).Take(1).ToList() } }));
